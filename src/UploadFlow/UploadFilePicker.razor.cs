@@ -150,7 +150,7 @@ public class UploadFilePicker : ComponentBase
                 error = decoded.Error;
                 if (decoded.Error is null)
                 {
-                    await OnPicked.InvokeAsync(new UploadSourceFile(file.Name, decoded.Text, $"Upload: {file.Name}"));
+                    await OnPicked.InvokeAsync(new UploadSourceFile($"Upload: {file.Name}", file.Name, decoded.Content));
                 }
             }
             catch (Exception ex)

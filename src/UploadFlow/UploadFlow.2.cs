@@ -117,6 +117,11 @@ public sealed record UploadSourceFile(
     string? DefaultType = null);
 
 /// <summary>
+/// What the host's decoder made of an uploaded file: its content, or why it was refused.
+/// </summary>
+public sealed record DecodedUpload(byte[] Content, string? Error);
+
+/// <summary>
 /// One reply off the host channel.
 /// </summary>
 public sealed record UploadReply(bool Ok, string? Message, JsonElement? Data);
@@ -152,6 +157,10 @@ public interface IUploadHost
         byte[] content,
         IReadOnlyDictionary<string, string> fields,
         CancellationToken ct = default);
+
+    /// <summary>Decode an uploaded file; a body that is not what its name says is refused
+    /// with the reason in <c>Error</c>.</summary>
+    DecodedUpload DecodeUpload(string name, byte[] content);
 
     /// <summary>Whether a download is possible at all. Defaults to <c>false</c>.</summary>
     bool CanDownload => false;

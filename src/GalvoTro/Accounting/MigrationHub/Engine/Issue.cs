@@ -16,3 +16,6 @@ public sealed class Issue
     public string? Hint { get; init; }
     public string? Value { get; set; }
 }
+
+/// <summary>How bad an issue is; lists order by the value, errors first.</summary>
+public enum Severity { Error, Warning, Info }

@@ -31,7 +31,7 @@ public sealed class HubUploadHost(AuthService auth, MigrationApi api, MigrationS
     // where those files land.
     public string? ResultsHref(string destination) => null;
 
-    public async Task<(List<UploadCompany>? Companies, string? Error)> CompaniesAsync(
+    public async Task<(List<UploadCompany> Companies, string? Message)> CompaniesAsync(
         CancellationToken ct = default)
     {
         var (ok, error, companies) = await auth.GetCompaniesAsync();
@@ -108,6 +108,39 @@ public sealed class HubUploadHost(AuthService auth, MigrationApi api, MigrationS
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
         {
             return new UploadReply(false, "Unable to reach the Norbeza server. Check your internet connection.", null);
+        }
+    }
+
+    /// <summary>
+    /// Only a decoder can say what an upload holds: a .xlsx must be a workbook package and a .csv
+    /// readable text, or the file is refused with the reason.
+    /// </summary>
+    public DecodedUpload DecodeUpload(string name, byte[] content)
+    {
+        if (Path.GetExtension(name).Equals(".xlsx", StringComparison.OrdinalIgnoreCase))
+        {
+            try
+            {
+                using var zip = new System.IO.Compression.ZipArchive(new MemoryStream(content));
+                return zip.GetEntry("xl/workbook.xml") is null
+                    ? new(content, $"{name} is not an Excel workbook: it holds no sheets.")
+                    : new(content, null);
+            }
+            catch (InvalidDataException)
+            {
+                return new(content, $"{name} is not an Excel workbook, though its name says so.");
+            }
+        }
+        try
+        {
+            var text = new System.Text.UTF8Encoding(false, true).GetString(content);
+            return text.Contains('\0')
+                ? new(content, $"{name} is not a text file, though its name says CSV.")
+                : new(content, null);
+        }
+        catch (System.Text.DecoderFallbackException)
+        {
+            return new(content, $"{name} is not UTF-8 text, though its name says CSV.");
         }
     }
 

@@ -5,7 +5,7 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using GalvoTro.Accounting.MigrationHub.Components.Layout;
 using GalvoTro.Accounting.MigrationHub.Services;
-using GalvoTro.Accounting.MigrationHub.UploadFlow;
+using UploadFlow;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;

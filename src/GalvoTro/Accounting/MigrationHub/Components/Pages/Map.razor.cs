@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using GalvoTro.Accounting.MigrationHub.Components.Layout;
-using GalvoTro.Accounting.MigrationHub.Components.UI;
 using GalvoTro.Accounting.MigrationHub.Engine;
 using GalvoTro.Accounting.MigrationHub.Services;
 using GalvoTro.Accounting.MigrationHub.Components;

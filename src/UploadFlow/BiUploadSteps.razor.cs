@@ -1,9 +1,8 @@
-using GalvoTro.MigrationHub.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 
-namespace GalvoTro.MigrationHub.Components.UploadFlow;
+namespace UploadFlow;
 
 /// <summary>
 /// The Business Insights upload inside the Import area: choose what the file

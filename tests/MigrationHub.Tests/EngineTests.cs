@@ -1,0 +1,51 @@
+using GalvoTro.Accounting.MigrationHub.Engine;
+using GalvoTro.Accounting.MigrationHub.Services;
+
+namespace MigrationHub.Tests;
+
+public class EngineTests
+{
+    static readonly FyInfo Year = new(1, "2024-25", new DateOnly(2024, 4, 1), new DateOnly(2025, 3, 31));
+
+    static string Csv(string name, string text)
+    {
+        var dir = Directory.CreateTempSubdirectory("mh").FullName;
+        var path = Path.Combine(dir, name);
+        File.WriteAllText(path, text);
+        return path;
+    }
+
+    [Fact]
+    public async Task Csv_under_a_title_is_read_mapped_built_and_checked()
+    {
+        var path = Csv("customers.csv",
+            "Sharma Traders - Customer list\n\n" +
+            "Party Name,GSTIN,Mobile,Opening Balance,Dr/Cr\n" +
+            "Asha Stores,23ABCDE1234F1Z5,9876543210,\"1,200.50\",Dr\n" +
+            "Bharat Mart,NOT-A-GSTIN,9876500000,300,Cr\n");
+
+        var read = await SourceLoader.ReadFilesAsync([path]);
+        var table = Assert.Single(read.Tables);
+        Assert.Equal(["Party Name", "GSTIN", "Mobile", "Opening Balance", "Dr/Cr"], table.Headers);
+        Assert.Equal([4, 5], table.RowNos);
+
+        var mapping = MappingEngine.Analyse(table);
+        Assert.Equal("parties", mapping.Section);
+        Assert.Equal("Customer", mapping.Constants["Type"]);
+
+        var build = PackageBuilder.Build([mapping], new Overrides());
+        Assert.Equal(2, build.Rows.Count);
+        var asha = build.Rows[0];
+        Assert.Equal("1200.5", asha.Get("OpeningDebit"));
+        Assert.Equal("", asha.Get("OpeningCredit"));
+        Assert.Equal("ASHASTORES", asha.Get("Code"));
+        Assert.Equal("300", build.Rows[1].Get("OpeningCredit"));
+
+        var report = Validator.Validate(build, Year);
+        var gstin = Assert.Single(report.Issues, i => i.Field == "Gstin");
+        Assert.Equal(Severity.Warning, gstin.Severity);
+        Assert.Equal("customers.csv · row 5", gstin.Where);
+        var tally = Assert.Single(report.Issues, i => i.Severity == Severity.Error);
+        Assert.Contains("900.50 too much on the debit side", tally.Message);
+    }
+}
