@@ -1,0 +1,44 @@
+using GalvoTro.Accounting.MigrationHub.Services;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Components.WebView.Maui;
+
+namespace MigrationHub.Tests;
+
+/// <summary>
+/// What the Linux start installs (the Essentials stand-ins, in a fresh data folder) and the Norbeza
+/// stand-in on a loopback port, with the app's settings pointed at it. Its access tokens live 30 s,
+/// under the client's 60 s margin, so every call goes through the refresh.
+/// </summary>
+public sealed class AppFixture : IAsyncLifetime
+{
+    private WebApplication? _norbeza;
+    public string Url { get; private set; } = "";
+
+    public async Task InitializeAsync()
+    {
+        Essentials.Install(Directory.CreateTempSubdirectory("mh-data").FullName);
+        _norbeza = Norbeza.NorbezaServer.Build(["--urls", "http://127.0.0.1:0", "--TokenMinutes", "0.5", "--Job:StepMilliseconds", "300"]);
+        await _norbeza.StartAsync();
+        Url = _norbeza.Urls.First() + "/";
+        Environment.SetEnvironmentVariable("MIGRATIONHUB_ApiBaseUrl", Url);
+        Environment.SetEnvironmentVariable("MIGRATIONHUB_AuthApiBaseUrl", Url);
+        AppConfig.Load();
+    }
+
+    public async Task DisposeAsync()
+    {
+        if (_norbeza is not null) await _norbeza.DisposeAsync();
+    }
+
+    /// <summary>A signed-in client on the company, as the Target page leaves it.</summary>
+    public static async Task<(AuthService Auth, MigrationApi Api)> SignInAsync(string user, string password, int company)
+    {
+        var auth = new AuthService(new SessionStore(), new HttpClient());
+        Assert.True((await auth.LoginAsync(user, password)).Success);
+        Assert.True((await auth.SelectCompanyAsync(company)).Success);
+        return (auth, new MigrationApi(auth));
+    }
+}
+
+[CollectionDefinition("App")]
+public sealed class AppCollection : ICollectionFixture<AppFixture>;
