@@ -114,6 +114,7 @@ public static class NorbezaServer
         app.MapPost("/api/company-setup/packages/jobs/{id:guid}/cancel", (HttpContext http, Guid id) => InCompany(http, tokens, store, c =>
             jobs.Find(c, id) is { } job ? Ok(job.Cancel().ToJson()) : Fail(404, "No such job.")));
 
+        Upload.Map(app, store, tokens);
         return app;
     }
 

@@ -68,7 +68,7 @@ public class MigrationTests
         Assert.False(outcome.Success);
         var error = Assert.Single(outcome.Issues);
         Assert.Equal(("Norbeza", "Vouchers", "Debit", "Vouchers · row 2"), (error.Source, error.Section, error.Field, error.Where));
-        Assert.DoesNotContain("Cash", (await api.LoadTargetMastersAsync()).Ledgers);
+        Assert.DoesNotContain("Shop Sales", (await api.LoadTargetMastersAsync()).Ledgers);
     }
 
     [Fact]

@@ -133,15 +133,10 @@ public sealed class HubUploadHost(AuthService auth, MigrationApi api, MigrationS
         }
         try
         {
-            var text = new System.Text.UTF8Encoding(false, true).GetString(content);
-            return text.Contains('\0')
-                ? new(content, $"{name} is not a text file, though its name says CSV.")
-                : new(content, null);
+            if (!new System.Text.UTF8Encoding(false, true).GetString(content).Contains('\0')) return new(content, null);
         }
-        catch (System.Text.DecoderFallbackException)
-        {
-            return new(content, $"{name} is not UTF-8 text, though its name says CSV.");
-        }
+        catch (System.Text.DecoderFallbackException) { }
+        return new(content, $"{name} is not a text file, though its name says CSV.");
     }
 
     // What the hub files are built from: the exports this app already knows how to make.
