@@ -115,6 +115,7 @@ public static class NorbezaServer
             jobs.Find(c, id) is { } job ? Ok(job.Cancel().ToJson()) : Fail(404, "No such job.")));
 
         Upload.Map(app, store, tokens);
+        Insights.Map(app, store, tokens, config.GetValue("Job:StepMilliseconds", 400));
         return app;
     }
 

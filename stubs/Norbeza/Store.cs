@@ -70,6 +70,9 @@ public sealed class Company(int id, string code, string name, string legalName, 
     public SemaphoreSlim ImportGate { get; } = new(1, 1);
     public int Waiting;
 
+    /// <summary>The Business Insights uploads.</summary>
+    public List<Batch> BiBatches { get; } = [];
+
     public object Lock { get; } = new();
 
     public static readonly Dictionary<string, string> Sections = new()
