@@ -89,7 +89,7 @@ public static class Insights
         {
             var form = await http.Request.ReadFormAsync();
             return In(http, _ => form.Files["file"] is not { } file ? NorbezaServer.Fail(400, "Send the file as 'file'.")
-                : NorbezaServer.Ok(new JsonObject { ["sheets"] = new JsonArray([.. Read(file).Select(t => (JsonNode)Detect(t))]) }));
+                : NorbezaServer.Ok(new JsonObject { ["sheets"] = new JsonArray([.. Upload.Read(file).Select(t => (JsonNode)Detect(t))]) }));
         }).DisableAntiforgery();
 
         app.MapGet(Base + "/fields", (HttpContext http, string format) => In(http, _ =>
@@ -103,7 +103,7 @@ public static class Insights
                 string? Field(string name) => form[name].FirstOrDefault() is { Length: > 0 } v ? v : null;
                 if (form.Files["file"] is not { } file || Field("format") is not ("A" or "B") || Field("sheet") is not { } sheetName)
                     return NorbezaServer.Fail(400, "Send the file, its format (A or B) and the sheet.");
-                var tables = Read(file);
+                var tables = Upload.Read(file);
                 if (tables.FirstOrDefault(t => t.Name == sheetName) is not { } table) return NorbezaServer.Fail(400, $"The file has no sheet '{sheetName}'.");
                 var batch = new Batch(Interlocked.Increment(ref _nextBatch), file.FileName, Field("format")!, table, [.. tables.Select(t => t.Name)])
                 {
@@ -180,20 +180,6 @@ public static class Insights
     }
 
     static Feed Feed(string op) => Feeds.GetOrAdd(op, _ => new Feed());
-
-    static List<RawTable> Read(IFormFile file)
-    {
-        var read = new SourceReadResult();
-        var dir = Directory.CreateTempSubdirectory("norbeza-bi");
-        try
-        {
-            var path = Path.Combine(dir.FullName, Path.GetFileName(file.FileName));
-            using (var to = File.Create(path)) file.CopyTo(to);
-            TabularReader.AddFile(read, path);
-        }
-        finally { dir.Delete(true); }
-        return read.Tables;
-    }
 
     /// <summary>The format whose fields the headers name most, and the one line type when the sheet holds only one.</summary>
     static JsonObject Detect(RawTable t)

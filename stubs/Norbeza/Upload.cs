@@ -42,19 +42,9 @@ public static class Upload
 
     static JsonObject Prepare(IFormFile file, List<Choice> choices)
     {
-        var read = new SourceReadResult();
-        var dir = Directory.CreateTempSubdirectory("norbeza-upload");
-        try
-        {
-            var path = Path.Combine(dir.FullName, Path.GetFileName(file.FileName));
-            using (var to = File.Create(path)) file.CopyTo(to);
-            TabularReader.AddFile(read, path);
-        }
-        finally { dir.Delete(true); }
-
         var mappings = new List<TableMapping>();
         var sheets = new JsonArray();
-        foreach (var table in read.Tables)
+        foreach (var table in Read(file))
         {
             var m = MappingEngine.Analyse(table);
             if (choices.FirstOrDefault(c => c.Sheet == table.Name) is { } choice) Apply(m, choice);
@@ -75,6 +65,21 @@ public static class Upload
             ["fileName"] = file.FileName, ["sheets"] = sheets, ["package"] = package,
             ["records"] = build.Rows.Count, ["maxRecords"] = Jobs.MaxRecords,
         };
+    }
+
+    /// <summary>The sheets of an uploaded workbook or CSV, read as the Hub reads a file.</summary>
+    internal static List<RawTable> Read(IFormFile file)
+    {
+        var read = new SourceReadResult();
+        var dir = Directory.CreateTempSubdirectory("norbeza-upload");
+        try
+        {
+            var path = Path.Combine(dir.FullName, Path.GetFileName(file.FileName));
+            using (var to = File.Create(path)) file.CopyTo(to);
+            TabularReader.AddFile(read, path);
+        }
+        finally { dir.Delete(true); }
+        return read.Tables;
     }
 
     /// <summary>The person's choice: another section ("" leaves the sheet out), a column bound or cleared, a fixed value set or cleared.</summary>
