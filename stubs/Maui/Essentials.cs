@@ -89,16 +89,16 @@ internal sealed class ConsolePicker : IFilePicker
     public async Task<FileResult?> PickAsync(PickOptions? options = null) =>
         (await AskAsync(options, multiple: false)).FirstOrDefault();
 
-    public async Task<IEnumerable<FileResult?>> PickMultipleAsync(PickOptions? options = null) =>
+    public async Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null) =>
         await AskAsync(options, multiple: true);
 
-    private static async Task<List<FileResult?>> AskAsync(PickOptions? options, bool multiple)
+    private static async Task<List<FileResult>> AskAsync(PickOptions? options, bool multiple)
     {
         await OneAtATime.WaitAsync();
         try
         {
             Console.WriteLine($"{options?.PickerTitle ?? "Choose a file"}: type the full path{(multiple ? "s, one per line, then an empty line" : "")} (an empty line cancels).");
-            var picked = new List<FileResult?>();
+            var picked = new List<FileResult>();
             while (await Task.Run(Console.ReadLine) is { Length: > 0 } line)
             {
                 var path = line.Trim().Trim('"');

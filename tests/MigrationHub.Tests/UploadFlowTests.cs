@@ -1,0 +1,41 @@
+using Bunit;
+using GalvoTro.Accounting.MigrationHub.Services;
+using Microsoft.AspNetCore.Components.Forms;
+using UploadFlow;
+
+namespace MigrationHub.Tests;
+
+/// <summary>The wizard's own step rules, through the component with the Hub's host.</summary>
+[Collection("App")]
+public class UploadFlowTests
+{
+    [Fact]
+    public async Task Going_back_from_the_columns_asks_first_and_another_company_resets_the_year()
+    {
+        var (auth, api) = await AppFixture.SignInAsync("asha", "asha@123", 101);
+        var session = new MigrationSession(new MigrationSettings()) { Fy = new(1, "FY 2025-26", new(2025, 4, 1), new(2026, 3, 31)) };
+        await using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var cut = ctx.Render<DataUploadFlow>(p => p.Add(f => f.Host, new HubUploadHost(auth, api, session)));
+
+        cut.WaitForElement(".upl-choice").Click();
+        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".upl-cards.years .upl-choice")), TimeSpan.FromSeconds(10));
+        cut.FindAll(".upl-choice").First(b => b.TextContent.Contains("FY 2025-26")).Click();
+        cut.FindAll(".upl-dest")[0].Click();
+        cut.WaitForAssertion(() => cut.FindComponent<InputFile>(), TimeSpan.FromSeconds(10));
+        cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(
+            File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "books.xlsx")), "books.xlsx"));
+        cut.WaitForAssertion(() => Assert.Contains("Match your sheets and columns", cut.Markup), TimeSpan.FromSeconds(10));
+
+        cut.FindAll(".upl-step")[0].Click();
+        Assert.Contains("starts the data steps again", cut.Find("[role=alertdialog]").TextContent);
+        cut.FindAll("[role=alertdialog] button")[1].Click();
+        Assert.Contains("Match your sheets and columns", cut.Markup);
+
+        cut.FindAll(".upl-step")[0].Click();
+        cut.FindAll("[role=alertdialog] button")[0].Click();
+        cut.FindAll(".upl-choice").First(b => b.TextContent.Contains("Verma Retail")).Click();
+        cut.WaitForAssertion(() => Assert.Equal(102, auth.CompanyId), TimeSpan.FromSeconds(10));
+        Assert.Null(session.Fy);
+    }
+}
