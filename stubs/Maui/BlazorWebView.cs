@@ -82,7 +82,7 @@ public sealed class HostDocument : ComponentBase
         builder.AddMarkupContent(0, "<!DOCTYPE html>");
         builder.OpenElement(1, "html");
         builder.OpenElement(2, "head");
-        builder.AddMarkupContent(3, "<meta charset=\"utf-8\" /><base href=\"/\" />" + view.HostPageHead(Env));
+        builder.AddMarkupContent(3, "<base href=\"/\" />" + view.HostPageHead(Env));
         builder.CloseElement();
         builder.OpenElement(4, "body");
         foreach (var root in view.RootComponents)

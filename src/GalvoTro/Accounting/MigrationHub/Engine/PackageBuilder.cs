@@ -78,19 +78,28 @@ public static class PackageBuilder
             });
     }
 
-    /// <summary>A code from the name, upper case, letters and digits, made unique within the table.</summary>
+    /// <summary>
+    /// A code from the name, upper case, letters and digits: the same name always gets the same code
+    /// (an item's row per warehouse), two names that read alike get different ones.
+    /// </summary>
     static void MakeCodes(List<PackageRow> rows, string field, RawTable t, Overrides overrides, BuildResult result)
     {
         var used = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var byName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var made = 0;
         foreach (var r in rows)
         {
             if (overrides.TryGet(t.Id, r.SourceRow, field, out _)) { used.Add(r.Get(field)); continue; }
-            var stem = Text.Key(r.Get("Name")).ToUpperInvariant();
+            var name = r.Get("Name");
+            var stem = Text.Key(name).ToUpperInvariant();
             if (stem.Length == 0) continue;
             if (stem.Length > 24) stem = stem[..24];
-            var code = stem;
-            for (var n = 2; !used.Add(code); n++) code = $"{stem}-{n}";
+            if (!byName.TryGetValue(name, out var code))
+            {
+                code = stem;
+                for (var n = 2; !used.Add(code); n++) code = $"{stem}-{n}";
+                byName[name] = code;
+            }
             r.Values[field] = code;
             made++;
         }
