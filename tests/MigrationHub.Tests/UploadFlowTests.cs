@@ -21,7 +21,7 @@ public class UploadFlowTests
         cut.WaitForElement(".upl-choice").Click();
         cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".upl-cards.years .upl-choice")), TimeSpan.FromSeconds(10));
         cut.FindAll(".upl-choice").First(b => b.TextContent.Contains("FY 2025-26")).Click();
-        cut.FindAll(".upl-dest")[0].Click();
+        cut.WaitForElement(".upl-dest", TimeSpan.FromSeconds(10)).Click();
         cut.WaitForAssertion(() => cut.FindComponent<InputFile>(), TimeSpan.FromSeconds(10));
         cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(
             File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "books.xlsx")), "books.xlsx"));
