@@ -184,11 +184,11 @@ public static class Insights
     /// <summary>The format whose fields the headers name most, and the one line type when the sheet holds only one.</summary>
     static JsonObject Detect(RawTable t)
     {
-        var (format, matched) = Fields.Keys.Select(f => (f, Match(t, f).Count)).OrderByDescending(x => x.Count).First();
+        var (format, columns) = Fields.Keys.Select(f => (f, Match(t, f))).OrderByDescending(x => x.Item2.Count).First();
+        var matched = columns.Count;
         var typeField = Fields[format][0].Name;
-        var typeColumn = Match(t, format).FirstOrDefault(m => m.Value == typeField).Key;
-        var types = Match(t, format).ContainsValue(typeField)
-            ? t.Rows.Select(r => Text.Clean(r[typeColumn]).ToUpperInvariant()).Where(v => v.Length > 0).Distinct().ToList() : [];
+        var types = columns.Where(c => c.Value == typeField).Select(c => c.Key)
+            .SelectMany(i => t.Rows.Select(r => Text.Clean(r[i]).ToUpperInvariant())).Where(v => v.Length > 0).Distinct().ToList();
         return new JsonObject
         {
             ["name"] = t.Name, ["rows"] = t.Rows.Count, ["format"] = format, ["defaultType"] = types.Count == 1 ? types[0] : null,

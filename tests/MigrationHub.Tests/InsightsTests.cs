@@ -66,9 +66,10 @@ public class InsightsTests
         read.Tables.Add(new RawTable { Name = "Bills", Origin = "b.csv", KnownSection = "bills", Headers = ["Type", "PartyCode", "BillNo", "BillDate", "ItemCode", "Qty", "Rate"], Rows = [["Sales", "Mehta", "S-1", "2025-04-05", "Rice", "2", "450"]] });
         read.Tables.Add(new RawTable { Name = "Vouchers", Origin = "v.csv", KnownSection = "vouchers", Headers = ["Type", "VoucherNo", "Date", "Ledger", "Debit", "Credit"], Rows = [["Receipt", "R-1", "2025-04-10", "Cash", "800", ""], ["Receipt", "R-1", "", "Mehta", "", "800"]] });
         session.LoadSource("csv", "Excel / CSV", read);
-        var client = new UploadClient(new HubUploadHost(auth, api, session));
+        var host = new HubUploadHost(auth, api, session);
+        var client = new UploadClient(host);
 
-        var files = new HubUploadHost(auth, api, session).SourceFiles;
+        var files = host.SourceFiles;
 
         Assert.Equal(["A", "B"], files.Select(f => f.Format));
         foreach (var f in files)
