@@ -1,12 +1,15 @@
 // Part of the Norbeza stand-in: one Business Insights upload, its choices and the check of its rows.
 using System.Text.Json.Nodes;
 using GalvoTro.Accounting.MigrationHub.Engine;
+using UploadFlow;
 
 namespace Norbeza;
 
-public sealed record BiRow(int RowNo, string Status, Dictionary<string, string> Raw, Dictionary<string, string> Clean, List<string> Issues);
+/// <summary>The choices a company asked to keep for its next upload of a format; columns by their headers.</summary>
+public sealed record BiChoices(Dictionary<string, string> Columns, string? DefaultType, string DateOrder, Dictionary<string, string> Defaults,
+    List<(string Field, string From, string To)> Merges, List<(string Field, string From)> LeftOut);
 
-public sealed class Batch(long id, string fileName, string format, RawTable table, List<string> sheets)
+public sealed class Batch(long id, string fileName, string format, RawTable table, List<string> sheets, Company company)
 {
     public long Id { get; } = id;
     public string Format { get; } = format;
@@ -52,15 +55,15 @@ public sealed class Batch(long id, string fileName, string format, RawTable tabl
         return "DMY";
     }
 
+    private void Bind(int i, string name)
+    {
+        foreach (var other in _columns.Where(c => c.Value == name).Select(c => c.Key).ToList()) _columns.Remove(other);
+        if (name.Length == 0) _columns.Remove(i); else _columns[i] = name;
+    }
+
     public void Change(JsonObject change)
     {
-        foreach (var (index, field) in change["columns"] as JsonObject ?? [])
-        {
-            var i = int.Parse(index);
-            var name = (string?)field ?? "";
-            foreach (var other in _columns.Where(c => c.Value == name).Select(c => c.Key).ToList()) _columns.Remove(other);
-            if (name.Length == 0) _columns.Remove(i); else _columns[i] = name;
-        }
+        foreach (var (index, field) in change["columns"] as JsonObject ?? []) Bind(int.Parse(index), (string?)field ?? "");
         if (change["defaultType"] is JsonValue type) DefaultType = (string?)type is { Length: > 0 } t ? t : null;
         if (change["defaultDate"] is JsonValue order) DateOrder = (string)order! == "MDY" ? "MDY" : "DMY";
         foreach (var (field, value) in change["defaults"] as JsonObject ?? [])
@@ -69,6 +72,23 @@ public sealed class Batch(long id, string fileName, string format, RawTable tabl
             _merges.Add(((string)m!["field"]!, (string)m["from"]!, (string)m["to"]!));
         foreach (var f in change["fix"] as JsonArray ?? [])
             _leftOut.Add(((string)f!["field"]!, (string)f["from"]!));
+        if (change["remember"] is JsonValue remember && (bool)remember)
+            lock (company.Lock)
+                company.BiChoices[Format] = new(table.Headers.Select((h, i) => (h, i)).Where(x => x.h.Length > 0).DistinctBy(x => x.h)
+                        .ToDictionary(x => x.h, x => _columns.GetValueOrDefault(x.i) ?? ""),
+                    DefaultType, DateOrder, new(_defaults, StringComparer.OrdinalIgnoreCase), [.. _merges], [.. _leftOut]);
+    }
+
+    /// <summary>Starts a new upload from the remembered choices.</summary>
+    public void Recall(BiChoices c)
+    {
+        for (var i = 0; i < table.Headers.Length; i++)
+            if (c.Columns.TryGetValue(table.Headers[i], out var field)) Bind(i, field);
+        DefaultType = c.DefaultType ?? DefaultType;
+        DateOrder = c.DateOrder;
+        foreach (var (f, v) in c.Defaults) _defaults[f] = v;
+        _merges.AddRange(c.Merges);
+        _leftOut.AddRange(c.LeftOut);
     }
 
     /// <summary>Checks every row with the current choices, reporting each to the operation's feed, and returns the review.</summary>
@@ -105,11 +125,12 @@ public sealed class Batch(long id, string fileName, string format, RawTable tabl
             .GroupBy(x => x.h).ToDictionary(g => g.Key, g => cells[g.First().i]);
         var clean = new Dictionary<string, string>();
         var issues = new List<string>();
+        var found = new List<(string Severity, string Group, int Row)>();
         var (error, warning, fixedUp, leftOut) = (false, false, false, false);
         void Problem(string severity, string group, string text)
         {
             issues.Add(text);
-            _issues.Add((severity, group, rowNo));
+            found.Add((severity, group, rowNo));
             if (severity == "Error") error = true; else warning = true;
         }
 
@@ -119,7 +140,7 @@ public sealed class Batch(long id, string fileName, string format, RawTable tabl
             if (value.Length == 0 && _defaults.TryGetValue(f.Name, out var d)) { value = d; fixedUp = true; }
             if (value.Length == 0 && f.Name == TypeField && DefaultType is { } t) value = t;
             if (_merges.LastOrDefault(m => m.Field == f.Name && m.From.Equals(value, StringComparison.OrdinalIgnoreCase)) is { Field: not null } merge)
-            { value = merge.To; fixedUp = true; }
+            { fixedUp |= value != merge.To; value = merge.To; }
             if (_leftOut.Any(x => x.Field == f.Name && x.From.Equals(value, StringComparison.OrdinalIgnoreCase))) leftOut = true;
 
             if (value.Length == 0)
@@ -149,6 +170,8 @@ public sealed class Batch(long id, string fileName, string format, RawTable tabl
         if (Format == "B" && clean["Debit"].Length == 0 && clean["Credit"].Length == 0)
             Problem("Warning", "A line has no amount", "No debit or credit amount.");
 
+        // A row left out is not counted among the issues found.
+        if (!leftOut) _issues.AddRange(found);
         var status = leftOut ? "Skipped" : error ? "Error" : warning ? "Warning" : fixedUp ? "Fixed" : "Ok";
         return new BiRow(rowNo, status, raw, clean, issues);
     }
@@ -173,7 +196,12 @@ public sealed class Batch(long id, string fileName, string format, RawTable tabl
             {
                 ["field"] = x.Field, ["suggested"] = x.Spellings[0], ["spellings"] = new JsonArray([.. x.Spellings.Select(s => (JsonNode)s)]), ["rows"] = x.Rows,
             }));
-        int Distinct(string f) => mine.Contains(f) ? loadable.Select(r => Value(r, f)).Where(v => v.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase).Count() : 0;
+        // Names that the company's masters hold by neither name nor code.
+        int New(string f, IEnumerable<Dictionary<string, string>> masters)
+        {
+            var known = masters.SelectMany(m => new[] { m.GetValueOrDefault("Name"), m.GetValueOrDefault("Code") }).OfType<string>().ToHashSet(StringComparer.OrdinalIgnoreCase);
+            return mine.Contains(f) ? loadable.Select(r => Value(r, f)).Where(v => v.Length > 0 && !known.Contains(v)).Distinct(StringComparer.OrdinalIgnoreCase).Count() : 0;
+        }
         var missing = Fields.Where(f => f.Need == "Required" && !_columns.ContainsValue(f.Name) && !_defaults.ContainsKey(f.Name)
                                         && !(f.Name == TypeField && DefaultType is not null)).Select(f => (JsonNode)f.Name);
         return new JsonObject
@@ -186,7 +214,8 @@ public sealed class Batch(long id, string fileName, string format, RawTable tabl
                 ["samples"] = new JsonArray([.. table.Rows.Select(r => r[i]).Where(v => v.Length > 0).Take(3).Select(v => (JsonNode)v)]),
                 ["confidence"] = _columns.ContainsKey(i) ? _byName.GetValueOrDefault(i) == _columns[i] && Text.Key(h) != Text.Key(_columns[i]) ? 70 : 100 : 0,
                 ["reason"] = !_columns.ContainsKey(i) ? "Not used" : _byName.GetValueOrDefault(i) != _columns[i] ? "Set by you" : "Matched by its header",
-                ["suggested"] = null,
+                ["suggested"] = _columns.ContainsKey(i) ? null
+                    : Upload.Suggest(h, Fields.Where(f => !_columns.ContainsValue(f.Name)).Select(f => new Col(f.Name, false, ColKind.Text, f.Meaning, [f.Label, .. Insights.Aliases.GetValueOrDefault(f.Name) ?? []]))),
             })]),
             ["rows"] = Rows.Count, ["ok"] = Rows.Count(r => r.Status == "Ok"), ["fixed"] = Rows.Count(r => r.Status == "Fixed"),
             ["warnings"] = Rows.Count(r => r.Status == "Warning"), ["errors"] = Rows.Count(r => r.Status == "Error"),
@@ -198,7 +227,7 @@ public sealed class Batch(long id, string fileName, string format, RawTable tabl
                 ["sampleRows"] = new JsonArray([.. g.Select(i => (JsonNode)i.Row).Take(5)]),
             })]),
             ["totals"] = new JsonArray([.. totals]), ["sameNames"] = new JsonArray([.. same]),
-            ["newItems"] = Distinct("ItemName"), ["newParties"] = Distinct("PartyName"), ["newLedgers"] = Distinct("LedgerName"),
+            ["newItems"] = New("ItemName", company.Items), ["newParties"] = New("PartyName", company.Parties), ["newLedgers"] = New("LedgerName", company.Ledgers),
             ["missing"] = new JsonArray([.. missing]), ["dateOrder"] = DateOrder,
             ["dateNote"] = DateOrder == "DMY" ? "Dates such as 04/05/2025 are read day first (4 May)." : "Dates such as 04/05/2025 are read month first (5 April).",
             ["fixedValues"] = new JsonObject([.. _defaults.Select(d => KeyValuePair.Create(d.Key, (JsonNode?)d.Value))]),

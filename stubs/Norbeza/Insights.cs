@@ -9,10 +9,9 @@ using System.Text.Json.Nodes;
 using GalvoTro.Accounting.MigrationHub.Engine;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
+using UploadFlow;
 
 namespace Norbeza;
-
-public sealed record BiField(string Name, string Group, string Kind, string Need, string Meaning, string Example, string Label);
 
 public static class Insights
 {
@@ -59,7 +58,7 @@ public static class Insights
     };
 
     /// <summary>Other headers a column of the field is often written with.</summary>
-    static readonly Dictionary<string, string[]> Aliases = new()
+    internal static readonly Dictionary<string, string[]> Aliases = new()
     {
         ["RowType"] = ["type", "linetype", "vouchertype", "vchtype"], ["DocNo"] = ["billno", "invoiceno", "docno", "vchno", "documentno"],
         ["DocDate"] = ["date", "billdate", "invoicedate"], ["PartyName"] = ["party", "customer", "vendor", "customername"],
@@ -105,14 +104,18 @@ public static class Insights
                     return NorbezaServer.Fail(400, "Send the file, its format (A or B) and the sheet.");
                 var tables = Upload.Read(file);
                 if (tables.FirstOrDefault(t => t.Name == sheetName) is not { } table) return NorbezaServer.Fail(400, $"The file has no sheet '{sheetName}'.");
-                var batch = new Batch(Interlocked.Increment(ref _nextBatch), file.FileName, Field("format")!, table, [.. tables.Select(t => t.Name)])
+                var batch = new Batch(NextBatchId(), file.FileName, Field("format")!, table, [.. tables.Select(t => t.Name)], c)
                 {
                     DefaultType = Field("defaultType"), YearName = Field("yearName"),
                     YearFrom = Date(Field("yearFrom"), "DMY"), YearTo = Date(Field("yearTo"), "DMY"),
                 };
                 batch.MatchColumns();
                 batch.DateOrder = batch.GuessDateOrder();
-                lock (c.Lock) c.BiBatches.Add(batch);
+                lock (c.Lock)
+                {
+                    if (c.BiChoices.TryGetValue(batch.Format, out var remembered)) batch.Recall(remembered);
+                    c.BiBatches.Add(batch);
+                }
                 return NorbezaServer.Ok(batch.Check(Feed(op), stepMilliseconds));
             });
         }).DisableAntiforgery();
@@ -127,16 +130,7 @@ public static class Insights
         }));
 
         app.MapGet(Base + "/{id:long}/rows", (HttpContext http, long id, int? page, int? pageSize, string? status) => Batch(http, id, b =>
-        {
-            var rows = b.Rows.Where(r => status is null || r.Status == status).ToList();
-            var size = Math.Clamp(pageSize ?? 25, 1, 200);
-            var current = Math.Max(1, page ?? 1);
-            return NorbezaServer.Ok(new JsonObject
-            {
-                ["data"] = Company.ToJson(rows.Skip((current - 1) * size).Take(size).ToList()),
-                ["totalCount"] = rows.Count, ["currentPage"] = current, ["pageSize"] = size,
-            });
-        }));
+            NorbezaServer.Paged(b.Rows.Where(r => status is null || r.Status == status).Select(r => Company.ToJson(r).AsObject()), page, pageSize ?? 25)));
 
         app.MapPost(Base + "/{id:long}/commit", (HttpContext http, long id, string op, JsonObject body) => In(http, c =>
         {
@@ -174,12 +168,14 @@ public static class Insights
         app.MapGet(Base + "/batches", (HttpContext http) => In(http, c =>
         {
             lock (c.Lock)
-                return NorbezaServer.Ok(new JsonArray([.. c.BiBatches.Where(b => b.Status is not "Discarded").OrderByDescending(b => b.Id)
-                    .Select(b => (JsonNode)b.Summary(""))]));
+                return NorbezaServer.Ok(new JsonArray([.. c.BiBatches.Where(b => b.Status is not "Discarded").Select(b => b.Summary(""))
+                    .Concat(c.BooksImports.Select(b => b.DeepClone().AsObject())).OrderByDescending(b => (DateTime)b["createdOn"]!)]));
         }));
     }
 
     static Feed Feed(string op) => Feeds.GetOrAdd(op, _ => new Feed());
+
+    internal static long NextBatchId() => Interlocked.Increment(ref _nextBatch);
 
     /// <summary>The format whose fields the headers name most, and the one line type when the sheet holds only one.</summary>
     static JsonObject Detect(RawTable t)
@@ -232,7 +228,7 @@ public sealed class Feed
     private readonly List<(long Sequence, string Status, int? RowNo, string Text)> _items = [];
     private readonly List<string> _stages = [];
     private readonly DateTime _started = DateTime.UtcNow;
-    private string _stage = "Starting", _failure = "";
+    private string _stage = "Starting";
     private int _done, _total, _ok, _fixed, _warnings, _errors, _skipped;
     private bool _finished;
 
@@ -261,7 +257,7 @@ public sealed class Feed
             return new JsonObject
             {
                 ["stage"] = _stage, ["done"] = _done, ["total"] = _total, ["ok"] = _ok, ["fixed"] = _fixed, ["warnings"] = _warnings,
-                ["errors"] = _errors, ["skipped"] = _skipped, ["finished"] = _finished, ["failure"] = _failure.Length == 0 ? null : _failure,
+                ["errors"] = _errors, ["skipped"] = _skipped, ["finished"] = _finished,
                 ["seconds"] = (int)(DateTime.UtcNow - _started).TotalSeconds, ["stages"] = new JsonArray([.. _stages.Select(s => (JsonNode)s)]),
                 ["feed"] = new JsonArray([.. _items.Where(i => i.Sequence > after).Select(i => (JsonNode)new JsonObject
                 {

@@ -3,6 +3,7 @@
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text.Json.Nodes;
+using GalvoTro.Accounting.MigrationHub.Engine;
 
 namespace Norbeza;
 
@@ -90,7 +91,7 @@ public sealed class Job(Company company, JsonObject package, int stepMillisecond
             {
                 // The last moment a cancel counts: after this, everything is saved together.
                 _cancel.Token.ThrowIfCancellationRequested();
-                if (commit) check.Save();
+                if (commit) check.Save(package);
                 _result = check.Result(_dryRun, commit);
                 _status = "Completed"; _stage = "Done"; _done = _total;
             }
@@ -108,7 +109,13 @@ public sealed class Job(Company company, JsonObject package, int stepMillisecond
             _result = new JsonObject
             {
                 ["dryRun"] = _dryRun, ["success"] = false, ["committed"] = false, ["summary"] = error, ["errorCount"] = 0, ["warningCount"] = 0,
-                ["sections"] = new JsonArray(), ["errors"] = new JsonArray(), ["warnings"] = new JsonArray(), ["preview"] = new JsonArray(),
+                // The job stopped before it reached any section.
+                ["sections"] = new JsonArray([.. DellSchema.All.Select(s => (JsonNode)new JsonObject
+                {
+                    ["name"] = s.Title, ["rows"] = (package["sections"]?[s.Key] as JsonArray)?.Count ?? 0, ["created"] = 0, ["updated"] = 0,
+                    ["skipped"] = 0, ["status"] = "NotChecked", ["summary"] = "Not checked",
+                })]),
+                ["errors"] = new JsonArray(), ["warnings"] = new JsonArray(), ["preview"] = new JsonArray(),
             };
         }
     }
@@ -117,25 +124,8 @@ public sealed class Job(Company company, JsonObject package, int stepMillisecond
 /// <summary>The rules a package is checked by, and what saving it would create, update or skip.</summary>
 public sealed class Check
 {
-    public sealed record PackageRow(string Section, int RowNo, Dictionary<string, string> Values)
-    {
-        public string Get(string field) => Values.GetValueOrDefault(field) ?? "";
-    }
-
     sealed record Message(string Section, int Row, string Field, string Text);
     sealed record Planned(string Section, int Row, string Key, string Action, string Detail, Dictionary<string, string> Values);
-
-    static readonly Dictionary<string, string[]> Required = new()
-    {
-        ["accounts"] = ["RowType", "Name"], ["parties"] = ["Type", "Code", "Name"], ["items"] = ["Code", "Name"],
-        ["bills"] = ["Type", "PartyCode", "BillNo"], ["vouchers"] = ["Type", "VoucherNo", "Ledger"],
-    };
-    static readonly Dictionary<string, string[]> Numbers = new()
-    {
-        ["accounts"] = ["OpeningDebit", "OpeningCredit"], ["parties"] = ["OpeningDebit", "OpeningCredit", "CreditLimit", "CreditDays"],
-        ["items"] = ["Qty", "Rate", "SalesPrice", "CostPrice", "Mrp", "ReorderLevel"], ["bills"] = ["Pending", "Total", "Qty", "Rate", "Discount", "GstPercent"],
-        ["vouchers"] = ["Debit", "Credit"],
-    };
 
     private readonly Company _company;
     private readonly bool _update, _createItems;
@@ -147,7 +137,7 @@ public sealed class Check
     private readonly HashSet<string> _planned = new(StringComparer.OrdinalIgnoreCase);
     private readonly List<Message> _warnings = [];
     private readonly Dictionary<string, (int Row, decimal Dr, decimal Cr)> _vouchers = new(StringComparer.OrdinalIgnoreCase);
-    private readonly HashSet<int> _badRows = [];
+    private readonly HashSet<(string Section, int Row)> _badRows = [];
     private decimal _openingDr, _openingCr;
 
     public List<PackageRow> Rows { get; } = [];
@@ -157,16 +147,19 @@ public sealed class Check
     {
         _company = company; _update = update; _createItems = createItems;
         var sections = package["sections"] as JsonObject ?? [];
-        foreach (var key in Company.Sections.Keys)
-            foreach (var node in sections[key] as JsonArray ?? [])
+        foreach (var s in DellSchema.All)
+            foreach (var node in sections[s.Key] as JsonArray ?? [])
                 if (node is JsonObject o)
-                    Rows.Add(new PackageRow(key, o["_row"] is JsonValue r && r.TryGetValue<int>(out var n) ? n : 0,
-                        o.Where(p => p.Key != "_row").ToDictionary(p => p.Key, p => p.Value?.ToString() ?? "", StringComparer.OrdinalIgnoreCase)));
+                {
+                    var row = new PackageRow { Section = s.Key, SourceRow = o["_row"] is JsonValue r && r.TryGetValue<int>(out var n) ? n : 0 };
+                    foreach (var (field, value) in o.Where(p => p.Key != "_row")) row.Values[field] = value?.ToString() ?? "";
+                    Rows.Add(row);
+                }
 
         // What the package itself defines can be referred to from anywhere in it.
         foreach (var g in company.Groups) Add(_groups, g);
         foreach (var l in company.Ledgers) Add(_ledgers, l);
-        foreach (var p in company.Records["parties"].Values) Add(_parties, p);
+        foreach (var p in company.Parties) Add(_parties, p);
         foreach (var i in company.Items) Add(_items, i);
         foreach (var r in Rows)
         {
@@ -182,18 +175,21 @@ public sealed class Check
             if (r.GetValueOrDefault(f) is { Length: > 0 } v) into.Add(v);
     }
 
-    private void Error(PackageRow r, string field, string text) { Errors.Add((Company.Sections[r.Section], r.RowNo, field, text)); _badRows.Add(r.RowNo); }
+    static string Title(string section) => DellSchema.Find(section)!.Title;
+
+    private void Error(PackageRow r, string field, string text) { Errors.Add((Title(r.Section), r.SourceRow, field, text)); _badRows.Add((r.Section, r.SourceRow)); }
 
     private decimal Number(PackageRow r, string field) =>
         decimal.TryParse(r.Get(field), NumberStyles.Number, CultureInfo.InvariantCulture, out var v) ? v : 0m;
 
     public void Row(PackageRow r)
     {
-        foreach (var f in Required[r.Section])
-            if (r.Get(f).Length == 0) Error(r, f, $"{f} is required.");
-        foreach (var f in Numbers[r.Section])
-            if (r.Get(f).Length > 0 && !decimal.TryParse(r.Get(f), NumberStyles.Number, CultureInfo.InvariantCulture, out _))
-                Error(r, f, $"'{r.Get(f)}' is not a number.");
+        foreach (var c in DellSchema.Find(r.Section)!.Cols)
+        {
+            if (c.Required && r.Get(c.Name).Length == 0) Error(r, c.Name, $"{c.Name} is required.");
+            if (c.Kind == ColKind.Number && r.Get(c.Name).Length > 0 && !decimal.TryParse(r.Get(c.Name), NumberStyles.Number, CultureInfo.InvariantCulture, out _))
+                Error(r, c.Name, $"'{r.Get(c.Name)}' is not a number.");
+        }
 
         switch (r.Section)
         {
@@ -223,8 +219,8 @@ public sealed class Check
                     if (!_createItems) Error(r, "ItemCode", $"Item '{item}' does not exist.");
                     else if (_items.Add(item))
                     {
-                        _warnings.Add(new("Items", r.RowNo, "ItemCode", $"Item '{item}' will be created and marked for review."));
-                        Plan(new PackageRow("items", r.RowNo, new(StringComparer.OrdinalIgnoreCase) { ["Code"] = item, ["Name"] = item }), item, item + " (new, for review)");
+                        _warnings.Add(new("Items", r.SourceRow, "ItemCode", $"Item '{item}' will be created and marked for review."));
+                        Plan(new PackageRow { Section = "items", SourceRow = r.SourceRow, Values = { ["Code"] = item, ["Name"] = item } }, item, item + " (new, for review)");
                     }
                 }
                 Plan(r, $"{r.Get("Type")}|{r.Get("PartyCode")}|{r.Get("BillNo")}", $"{r.Get("Type")} bill {r.Get("BillNo")}");
@@ -233,7 +229,7 @@ public sealed class Check
                 if (r.Get("Ledger") is { Length: > 0 } ledger && !_ledgers.Contains(ledger))
                     Error(r, "Ledger", $"Ledger '{ledger}' is neither in the package nor in the company.");
                 var key = $"{r.Get("Type")}|{r.Get("VoucherNo")}";
-                (int Row, decimal Dr, decimal Cr) sum = _vouchers.TryGetValue(key, out var seen) ? seen : (r.RowNo, 0m, 0m);
+                (int Row, decimal Dr, decimal Cr) sum = _vouchers.TryGetValue(key, out var seen) ? seen : (r.SourceRow, 0m, 0m);
                 _vouchers[key] = (sum.Row, sum.Dr + Number(r, "Debit"), sum.Cr + Number(r, "Credit"));
                 Plan(r, key, $"{r.Get("Type")} voucher {r.Get("VoucherNo")}");
                 break;
@@ -247,7 +243,7 @@ public sealed class Check
             if (Math.Abs(v.Dr - v.Cr) > 0.005m)
             {
                 Errors.Add(("Vouchers", v.Row, "Debit", $"Voucher {key.Replace('|', ' ')} does not balance: debit {v.Dr:N2}, credit {v.Cr:N2}."));
-                _badRows.Add(v.Row);
+                _badRows.Add(("vouchers", v.Row));
             }
         if (Math.Abs(_openingDr - _openingCr) > 0.005m)
             Errors.Add(("Accounts", 0, "OpeningDebit", $"Opening balances do not tally: debit {_openingDr:N2}, credit {_openingCr:N2}."));
@@ -260,31 +256,41 @@ public sealed class Check
         if (key.Length == 0 || !_planned.Add(r.Section + "/" + key)) return;
         var exists = _company.Records[r.Section].ContainsKey(key)
                      || r.Section is "parties" or "items" && _company.Records[r.Section].Values.Any(v => v.GetValueOrDefault("Name")?.Equals(r.Get("Name"), StringComparison.OrdinalIgnoreCase) == true && r.Get("Name").Length > 0);
-        _plan.Add(new(r.Section, r.RowNo, key, exists ? _update ? "Update" : "Skip" : "Create", detail, r.Values));
+        _plan.Add(new(r.Section, r.SourceRow, key, exists ? _update ? "Update" : "Skip" : "Create", detail, r.Values));
     }
 
-    public void Save()
+    public void Save(JsonObject package)
     {
         lock (_company.Lock)
+        {
             foreach (var p in _plan.Where(p => p.Action != "Skip"))
             {
                 _company.Records[p.Section][p.Key] = new(p.Values, StringComparer.OrdinalIgnoreCase);
             }
+            // The Business Insights history lists a committed books import beside the uploads.
+            var year = _company.Years.Values.First(y => y.Id == (int)package["financialYearId"]!);
+            _company.BooksImports.Add(new JsonObject
+            {
+                ["batchId"] = Insights.NextBatchId(), ["dataSource"] = "LIVE", ["fileName"] = null, ["status"] = "Done",
+                ["rowsLoaded"] = Rows.Count, ["rowsRejected"] = 0, ["periodFrom"] = year.Start.ToString("yyyy-MM-dd"),
+                ["periodTo"] = year.End.ToString("yyyy-MM-dd"), ["createdOn"] = DateTime.UtcNow,
+            });
+        }
     }
 
     public JsonObject Result(bool dryRun, bool committed)
     {
         var ok = Errors.Count == 0;
-        var sections = Company.Sections.Select(s =>
+        var sections = DellSchema.All.Select(s =>
         {
             var plan = _plan.Where(p => p.Section == s.Key).ToList();
             int Count(string a) => plan.Count(p => p.Action == a);
             var rows = Rows.Count(r => r.Section == s.Key);
-            var bad = Errors.Count(e => e.Section == s.Value);
+            var bad = Errors.Count(e => e.Section == s.Title);
             return (JsonNode)new JsonObject
             {
-                ["name"] = s.Value, ["rows"] = rows, ["created"] = Count("Create"), ["updated"] = Count("Update"), ["skipped"] = Count("Skip"),
-                ["status"] = bad > 0 ? "Error" : committed ? "Saved" : "Checked",
+                ["name"] = s.Title, ["rows"] = rows, ["created"] = Count("Create"), ["updated"] = Count("Update"), ["skipped"] = Count("Skip"),
+                ["status"] = bad > 0 ? "Errors" : "OK",
                 ["summary"] = bad > 0 ? $"{bad} error(s)" : $"{Count("Create")} new, {Count("Update")} updated, {Count("Skip")} left as they were",
             };
         });
@@ -303,7 +309,7 @@ public sealed class Check
             ["warnings"] = Messages(_warnings.Select(w => (w.Section, w.Row, w.Field, w.Text))),
             ["preview"] = new JsonArray([.. _plan.Take(500).Select(p => (JsonNode)new JsonObject
             {
-                ["section"] = Company.Sections[p.Section], ["row"] = p.Row, ["action"] = _badRows.Contains(p.Row) ? "Error" : p.Action == "Skip" ? "Update" : p.Action,
+                ["section"] = Title(p.Section), ["row"] = p.Row, ["action"] = _badRows.Contains((p.Section, p.Row)) ? "Error" : p.Action == "Skip" ? "Update" : p.Action,
                 ["key"] = p.Key, ["detail"] = p.Action == "Skip" ? p.Detail + " (exists, left as it is)" : p.Detail,
             })]),
         };

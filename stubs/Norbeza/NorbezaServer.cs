@@ -5,19 +5,20 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
+using GalvoTro.Accounting.MigrationHub.Engine;
 using Microsoft.AspNetCore.Http;
 
 namespace Norbeza;
 
 public static class NorbezaServer
 {
-    /// <summary>The stand-in on the address given with --urls; settings: Data (the data file), TokenMinutes, Job:StepMilliseconds.</summary>
+    /// <summary>The stand-in on the address given with --urls; settings: TokenMinutes, Job:StepMilliseconds.</summary>
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         builder.Logging.SetMinimumLevel(LogLevel.Warning);
         var config = builder.Configuration;
-        var store = new Store(config["Data"] ?? Path.Combine(AppContext.BaseDirectory, "norbeza-data.json"));
+        var store = new Store(Path.Combine(AppContext.BaseDirectory, "norbeza-data.json"));
         var tokens = new Tokens(store.SigningKey, config.GetValue("TokenMinutes", 30.0));
         var jobs = new Jobs(config.GetValue("Job:StepMilliseconds", 400));
         builder.Services.AddSingleton(store).AddSingleton(tokens).AddSingleton(jobs);
@@ -61,12 +62,12 @@ public static class NorbezaServer
             var today = DateOnly.FromDateTime(DateTime.Today);
             var current = today.Month >= 4 ? today.Year : today.Year - 1;
             lock (c.Lock)
-                return Ok(new JsonArray([.. Enumerable.Range(0, Math.Clamp(years ?? 10, 1, 30))
+                return Ok(new JsonArray([.. Enumerable.Range(0, years ?? 10)
                     .Select(i => (JsonNode)Company.YearJson(c.Years.GetValueOrDefault(current - i), current - i))]));
         }));
         app.MapPost("/api/company-setup/financial-years/ensure", (HttpContext http, JsonObject body) => InCompany(http, tokens, store, c =>
         {
-            if (body["startYear"] is not JsonValue v || !v.TryGetValue<int>(out var start) || start < 1990 || start > 2100)
+            if (body["startYear"] is not JsonValue v || !v.TryGetValue<int>(out var start))
                 return Fail(400, "startYear must be a year such as 2025.");
             bool existed;
             lock (c.Lock) existed = c.Years.ContainsKey(start);
@@ -98,7 +99,7 @@ public static class NorbezaServer
                 ["groupName"] = r.GetValueOrDefault("Name"), ["groupCode"] = r.GetValueOrDefault("Code"), ["parentGroup"] = r.GetValueOrDefault("Group"),
             }), page, pageSize)));
         app.MapGet("/api/company-setup/packages/schema", (HttpContext http) => InCompany(http, tokens, store, _ =>
-            Ok(new JsonObject { ["sections"] = new JsonArray([.. Company.Sections.Select(s => (JsonNode)new JsonObject { ["key"] = s.Key, ["title"] = s.Value })]) })));
+            Ok(new JsonObject { ["sections"] = new JsonArray([.. DellSchema.All.Select(s => (JsonNode)new JsonObject { ["key"] = s.Key, ["title"] = s.Title })]) })));
 
         // ---- package jobs
         app.MapPost("/api/company-setup/packages/jobs", (HttpContext http, JsonObject package) => InCompany(http, tokens, store, c =>
@@ -119,12 +120,12 @@ public static class NorbezaServer
         return app;
     }
 
-    static IResult Paged(IEnumerable<JsonObject> rows, int? page, int? pageSize)
+    public static IResult Paged(IEnumerable<JsonObject> rows, int? page, int? pageSize)
     {
         var all = rows.ToList();
-        var size = Math.Clamp(pageSize ?? 50, 1, 500);
-        var from = (Math.Max(1, page ?? 1) - 1) * size;
-        return Ok(new JsonObject { ["data"] = new JsonArray([.. all.Skip(from).Take(size)]), ["totalCount"] = all.Count });
+        var size = pageSize ?? 50;
+        var from = ((page ?? 1) - 1) * size;
+        return Ok(new JsonObject { ["data"] = new JsonArray([.. all.Skip(from).Take(size)]), ["totalCount"] = all.Count, ["currentPage"] = page ?? 1, ["pageSize"] = size });
     }
 
     public static IResult Ok(JsonNode? data, string message = "Success") =>
@@ -167,9 +168,7 @@ public sealed class Tokens(string key, double accessMinutes)
     public Claims? Read(string? token, string kind)
     {
         var parts = token?.Split('.');
-        if (parts is not { Length: 3 } || !CryptographicOperations.FixedTimeEquals(
-                Encoding.ASCII.GetBytes(Mac(parts[0] + "." + parts[1])), Encoding.ASCII.GetBytes(parts[2])))
-            return null;
+        if (parts is not { Length: 3 } || Mac(parts[0] + "." + parts[1]) != parts[2]) return null;
         var payload = JsonNode.Parse(Base64Url.DecodeFromChars(parts[1]))!;
         if ((string?)payload["typ"] != kind || (long)payload["exp"]! < DateTimeOffset.UtcNow.ToUnixTimeSeconds()) return null;
         return new Claims((string)payload["sub"]!, (int?)payload["company"]);

@@ -2,6 +2,7 @@
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using GalvoTro.Accounting.MigrationHub.Engine;
 
 namespace Norbeza;
 
@@ -64,21 +65,18 @@ public sealed class Company(int id, string code, string name, string legalName, 
 
     /// <summary>What the imports saved, per section, by record key ("Ledger:Cash", "Sales|INV-1", …).</summary>
     public Dictionary<string, Dictionary<string, Dictionary<string, string>>> Records { get; } =
-        Sections.Keys.ToDictionary(k => k, _ => new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase));
+        DellSchema.All.ToDictionary(s => s.Key, _ => new Dictionary<string, Dictionary<string, string>>(StringComparer.OrdinalIgnoreCase));
 
     /// <summary>One import at a time per company; the others wait in the queue.</summary>
     public SemaphoreSlim ImportGate { get; } = new(1, 1);
     public int Waiting;
 
-    /// <summary>The Business Insights uploads.</summary>
+    /// <summary>The Business Insights uploads, the choices kept for the next upload of each format, and the committed books imports.</summary>
     public List<Batch> BiBatches { get; } = [];
+    public Dictionary<string, BiChoices> BiChoices { get; } = [];
+    public List<JsonObject> BooksImports { get; } = [];
 
     public object Lock { get; } = new();
-
-    public static readonly Dictionary<string, string> Sections = new()
-    {
-        ["accounts"] = "Accounts", ["parties"] = "Parties", ["items"] = "Items", ["bills"] = "Bills", ["vouchers"] = "Vouchers",
-    };
 
     public FinancialYear EnsureYear(int startYear)
     {
@@ -105,6 +103,11 @@ public sealed class Company(int id, string code, string name, string legalName, 
         get { lock (Lock) return Records["accounts"].Values.Where(r => r.GetValueOrDefault("RowType") == "Group").ToList(); }
     }
 
+    public IEnumerable<Dictionary<string, string>> Parties
+    {
+        get { lock (Lock) return Records["parties"].Values.ToList(); }
+    }
+
     public IEnumerable<Dictionary<string, string>> Items
     {
         get { lock (Lock) return Records["items"].Values.ToList(); }
@@ -112,15 +115,14 @@ public sealed class Company(int id, string code, string name, string legalName, 
 
     public static JsonObject YearJson(FinancialYear? y, int startYear)
     {
-        var start = new DateOnly(startYear, 4, 1);
-        var end = new DateOnly(startYear + 1, 3, 31);
+        var fy = y ?? new FinancialYear(0, startYear);
         var today = DateOnly.FromDateTime(DateTime.Today);
         return new JsonObject
         {
-            ["startYear"] = startYear, ["yearName"] = $"FY {startYear}-{(startYear + 1) % 100:00}",
-            ["startDate"] = start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            ["endDate"] = end.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-            ["exists"] = y is not null, ["id"] = y?.Id, ["isCurrent"] = today >= start && today <= end,
+            ["startYear"] = startYear, ["yearName"] = fy.Name,
+            ["startDate"] = fy.Start.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            ["endDate"] = fy.End.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
+            ["exists"] = y is not null, ["id"] = y?.Id, ["isCurrent"] = today >= fy.Start && today <= fy.End,
             ["isClosed"] = false, ["isLocked"] = false, ["periodCount"] = y is null ? 0 : 12, ["needsPeriods"] = false,
         };
     }

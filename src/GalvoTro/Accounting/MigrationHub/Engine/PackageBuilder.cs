@@ -29,6 +29,9 @@ public static class PackageBuilder
                 Split(row, "OpeningBalance", "OpeningDebit", "OpeningCredit");
                 Split(row, "Amount", "Debit", "Credit");
                 row.Values.Remove("DrCr");
+                // The package carries each number that reads as an amount in the form Text.Num writes.
+                foreach (var c in s.Cols.Where(c => c.Kind == ColKind.Number && !c.Virtual))
+                    if (Text.TryAmount(row.Get(c.Name), out var n, out _)) row.Values[c.Name] = Text.Num(n);
                 rows.Add(row);
             }
 

@@ -88,7 +88,8 @@ public static partial class TallyReader
     [GeneratedRegex("&#(?:[0-8]|1[1-2]|1[4-9]|2[0-9]|3[0-1]);")]
     private static partial Regex BadEntity();
 
-    [GeneratedRegex("")]
+    /// <summary>The same control characters written raw.</summary>
+    [GeneratedRegex(@"[\x00-\x08\x0B\x0C\x0E-\x1F]")]
     private static partial Regex BadChar();
 
     private static XDocument Load(byte[] bytes)

@@ -113,7 +113,7 @@ public sealed class HubUploadHost(AuthService auth, MigrationApi api, MigrationS
 
     /// <summary>
     /// Only a decoder can say what an upload holds: a .xlsx must be a workbook package and a .csv
-    /// readable text, or the file is refused with the reason.
+    /// text (UTF-8, or else read as Windows-1252 as TabularReader does), or the file is refused with the reason.
     /// </summary>
     public DecodedUpload DecodeUpload(string name, byte[] content)
     {
@@ -131,12 +131,7 @@ public sealed class HubUploadHost(AuthService auth, MigrationApi api, MigrationS
                 return new(content, $"{name} is not an Excel workbook, though its name says so.");
             }
         }
-        try
-        {
-            if (!new System.Text.UTF8Encoding(false, true).GetString(content).Contains('\0')) return new(content, null);
-        }
-        catch (System.Text.DecoderFallbackException) { }
-        return new(content, $"{name} is not a text file, though its name says CSV.");
+        return content.Contains((byte)0) ? new(content, $"{name} is not a text file, though its name says CSV.") : new(content, null);
     }
 
     // What the hub files are built from: the exports this app already knows how to make.
