@@ -1,9 +1,14 @@
+using Bunit;
+using GalvoTro.Accounting.MigrationHub.Components.Layout;
+using GalvoTro.Accounting.MigrationHub.Components.Pages;
 using GalvoTro.Accounting.MigrationHub.Engine;
 using GalvoTro.Accounting.MigrationHub.Services;
+using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace MigrationHub.Tests;
 
-/// <summary>Sign-in, the check and the import of a migration, against the Norbeza stand-in.</summary>
+/// <summary>Sign-in, the migration wizard's pages, the check and the import, against the Norbeza stand-in.</summary>
 [Collection("App")]
 public class MigrationTests
 {
@@ -15,17 +20,20 @@ public class MigrationTests
     }
 
     /// <summary>A session as the Source and Target pages leave it: the books read, the year and the company's masters loaded.</summary>
-    static async Task<MigrationSession> SessionAsync(MigrationApi api, string receiptCredit, string duplicateMode = "Update")
+    internal static async Task<MigrationSession> SessionAsync(MigrationApi api, string receiptCredit, string duplicateMode = "Update",
+        MigrationSession? session = null, int moreLedgers = 0)
     {
-        var settings = new MigrationSettings { DuplicateMode = duplicateMode };
-        var session = new MigrationSession(settings);
+        session ??= new MigrationSession(new MigrationSettings());
+        session.Settings.DuplicateMode = duplicateMode;
+        session.Settings.MissingItemPolicy = "AutoCreate";
         var (ok, _, choices, _) = await api.GetFinancialYearChoicesAsync();
         Assert.True(ok);
         var year = choices.First(c => c.StartYear == 2025);
         session.Fy = year.ToInfo() ?? (await api.EnsureFinancialYearAsync(2025)).Fy;
         var read = new SourceReadResult();
         read.Tables.Add(Table("Ledgers", "accounts", ["RowType", "Name", "Group", "OpeningDebit", "OpeningCredit"],
-            ["Ledger", "Cash", "Cash-in-Hand", "5000", ""], ["Ledger", "Capital", "Capital Account", "", "5000"], ["Ledger", "Shop Sales", "Sales Accounts", "", ""]));
+            [["Ledger", "Cash", "Cash-in-Hand", "5000", ""], ["Ledger", "Capital", "Capital Account", "", "5000"], ["Ledger", "Shop Sales", "Sales Accounts", "", ""],
+             .. Enumerable.Range(1, moreLedgers).Select(i => new[] { "Ledger", $"Expense {i}", "Indirect Expenses", "", "" })]));
         read.Tables.Add(Table("Vouchers", "vouchers", ["Type", "VoucherNo", "Date", "Ledger", "Debit", "Credit"],
             ["Receipt", "R-1", "10-May-2025", "Cash", "1000", ""], ["Receipt", "R-1", "", "Shop Sales", "", receiptCredit]));
         session.LoadSource("test", "books.xlsx", read);
@@ -33,8 +41,8 @@ public class MigrationTests
         return session;
     }
 
-    static Task<ServerOutcome> RunAsync(MigrationApi api, MigrationSession session, bool dryRun, CancellationToken ct = default) =>
-        new MigrationRunner(api, session).RunAsync(dryRun, new Progress<RunProgress>(), ct);
+    internal static Task<ServerOutcome> RunAsync(MigrationApi api, MigrationSession session, bool dryRun, CancellationToken ct = default, IProgress<RunProgress>? progress = null) =>
+        new MigrationRunner(api, session).RunAsync(dryRun, progress ?? new Progress<RunProgress>(), ct);
 
     [Fact]
     public async Task Sign_in_refuses_a_wrong_password_and_refreshes_an_expiring_token_keeping_the_company()
@@ -58,6 +66,96 @@ public class MigrationTests
     }
 
     [Fact]
+    public async Task Signing_out_ends_the_sign_in_and_the_migration()
+    {
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123", 101);
+        var session = await SessionAsync(ctx.Services.GetRequiredService<MigrationApi>(), "1000", session: ctx.Services.GetRequiredService<MigrationSession>());
+        (_, _, session.FyChoices, _) = await ctx.Services.GetRequiredService<MigrationApi>().GetFinancialYearChoicesAsync();
+        var layout = ctx.Render<AppLayout>(p => p.Add(l => l.Body, (RenderFragment)(_ => { })));
+
+        layout.FindAll("button").Single(b => b.TextContent == "Sign out").Click();
+
+        Assert.False(ctx.Services.GetRequiredService<AuthService>().IsSignedIn);
+        Assert.EndsWith("/welcome", ctx.Services.GetRequiredService<NavigationManager>().Uri);
+        Assert.False(session.HasSource);
+        Assert.Null(session.Fy);
+        Assert.Empty(session.FyChoices);
+        Assert.Empty(session.FinancialYears);
+    }
+
+    [Fact]
+    public async Task The_target_page_selects_a_company_and_creates_a_missing_year()
+    {
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123");
+        var session = ctx.Services.GetRequiredService<MigrationSession>();
+        var cut = ctx.Render<Target>();
+
+        cut.WaitForAssertion(() => cut.FindAll("button.list-row").First(b => b.TextContent.Contains("Verma Retail")).Click(), TimeSpan.FromSeconds(10));
+        cut.WaitForAssertion(() => cut.FindAll("button.list-row").First(b => b.TextContent.Contains("FY 2024-25") && b.TextContent.Contains("Not created yet")).Click(), TimeSpan.FromSeconds(10));
+        cut.FindAll("button").Single(b => b.TextContent == "Create FY 2024-25").Click();
+
+        cut.WaitForAssertion(() => Assert.Equal("FY 2024-25", session.Fy?.Name), TimeSpan.FromSeconds(10));
+        Assert.Equal(102, ctx.Services.GetRequiredService<AuthService>().CompanyId);
+        var (_, _, choices, _) = await ctx.Services.GetRequiredService<MigrationApi>().GetFinancialYearChoicesAsync();
+        Assert.Equal(session.Fy!.Id, choices.Single(c => c.StartYear == 2024 && c.Exists).Id);
+    }
+
+    [Fact]
+    public async Task Each_edit_on_the_map_page_changes_what_the_check_finds()
+    {
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123", 101);
+        var session = ctx.Services.GetRequiredService<MigrationSession>();
+        session.Fy = new FyInfo(1, "FY 2025-26", new(2025, 4, 1), new(2026, 3, 31));
+        var read = new SourceReadResult();
+        read.Tables.Add(Table("Parties", "parties", ["Name", "Opening"], ["Asha Stores", "100"]));
+        session.LoadSource("csv", "Excel / CSV", read);
+        string[] Errors() => [.. session.Local!.Issues.Where(i => i.Severity == Severity.Error).Select(i => i.Field ?? i.Section)];
+        var cut = ctx.Render<GalvoTro.Accounting.MigrationHub.Components.Pages.Map>();
+        Assert.Equal(["Type"], Errors());
+
+        cut.FindAll("select").Single(s => s.InnerHtml.Contains("choose…")).Change("Customer");
+        Assert.Empty(Errors());
+
+        cut.FindAll("select")[2].Change("OpeningDebit");
+        Assert.Equal(["Opening balances"], Errors());
+
+        cut.FindAll("select")[1].Change("");
+        Assert.Contains("Name", Errors());
+
+        cut.FindAll("select")[0].Change("accounts");
+        Assert.Equal("accounts", session.Mappings[0].Section);
+        Assert.Contains("Group", Errors());
+    }
+
+    [Fact]
+    public async Task The_validate_page_previews_the_posting_and_shows_Norbeza_s_failed_check_in_red()
+    {
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123", 101);
+        var api = ctx.Services.GetRequiredService<MigrationApi>();
+        await SessionAsync(api, receiptCredit: "1000", session: ctx.Services.GetRequiredService<MigrationSession>());
+        ctx.Services.GetRequiredService<MigrationSettings>().MissingItemPolicy = "Reject";
+        var session = ctx.Services.GetRequiredService<MigrationSession>();
+        var read = session.Read!;
+        read.Tables.Add(Table("Parties", "parties", ["Type", "Code", "Name"], ["Customer", "MEHTA", "Mehta General Store"]));
+        read.Tables.Add(Table("Bills", "bills", ["Type", "PartyCode", "BillNo", "BillDate", "ItemCode", "Qty", "Rate"],
+            ["Sales", "MEHTA", "S-1", "2025-05-02", "Unknown Item", "1", "10"]));
+        session.LoadSource("test", "books.xlsx", read);
+        var cut = ctx.Render<Validate>();
+
+        cut.FindAll("button.tab").Single(b => b.TextContent.Contains("How it will post")).Click();
+        Assert.Contains("Total (2 ledgers)", cut.Markup);
+        Assert.Equal(["5,000.00", "5,000.00"], cut.FindAll("tfoot td.num").Select(t => t.TextContent));
+        Assert.Contains("Receipt R-1", cut.Find(".vch .t").TextContent);
+
+        cut.FindAll("button").First(b => b.TextContent == "Validate with Norbeza").Click();
+        cut.WaitForAssertion(() => Assert.NotNull(session.Server), TimeSpan.FromSeconds(20));
+        Assert.Contains(session.Server!.Issues, i => i is { Source: "Norbeza", Section: "Bills", Field: "ItemCode" });
+        cut.FindAll("button.tab").Single(b => b.TextContent.Contains("Norbeza")).Click();
+        Assert.Equal("Errors", cut.Find(".section-row .tag-bad").TextContent);
+        ctx.Services.GetRequiredService<MigrationSettings>().MissingItemPolicy = "AutoCreate";
+    }
+
+    [Fact]
     public async Task A_dry_run_that_fails_points_at_the_source_row_and_saves_nothing()
     {
         var (_, api) = await AppFixture.SignInAsync("asha", "asha@123", 101);
@@ -68,47 +166,64 @@ public class MigrationTests
         Assert.False(outcome.Success);
         var error = Assert.Single(outcome.Issues);
         Assert.Equal(("Norbeza", "Vouchers", "Debit", "Vouchers · row 2"), (error.Source, error.Section, error.Field, error.Where));
+        Assert.Equal(("OK", "Errors"), (Status(outcome, "Accounts"), Status(outcome, "Vouchers")));
         Assert.DoesNotContain("Shop Sales", (await api.LoadTargetMastersAsync()).Ledgers);
     }
 
     [Fact]
-    public async Task An_import_commits_all_and_a_second_one_leaving_records_as_they_are_skips_them()
+    public async Task The_import_page_imports_a_checked_migration_and_saves_its_report()
     {
-        var (_, api) = await AppFixture.SignInAsync("ravi", "ravi@123", 201);
-        var session = await SessionAsync(api, receiptCredit: "1000");
-        Assert.Equal(0, session.Local!.Errors);
-
-        var check = await RunAsync(api, session, dryRun: true);
-        Assert.True(check.Success && !check.Committed);
-        session.Server = check;
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123", 102);
+        var api = ctx.Services.GetRequiredService<MigrationApi>();
+        var session = await SessionAsync(api, receiptCredit: "1000", session: ctx.Services.GetRequiredService<MigrationSession>());
+        session.Server = await RunAsync(api, session, dryRun: true);
         Assert.True(session.CanImport);
+        var cut = ctx.Render<Import>();
 
-        var import = await RunAsync(api, session, dryRun: false);
-        Assert.True(import.Success && import.Committed);
-        Assert.Equal((3, 0), Counts(import, "Accounts"));
-        Assert.Equal((5000m, 5000m), (import.TotalDebit, import.TotalCredit));
+        cut.Find("input[type=checkbox]").Change(true);
+        cut.FindAll("button").Single(b => b.TextContent.Contains("Import") && !b.HasAttribute("disabled")).Click();
+        cut.WaitForAssertion(() => Assert.Contains("Import complete", cut.Markup), TimeSpan.FromSeconds(20));
+        Assert.Equal(["OK", "OK"], cut.FindAll(".section-row .tag").Select(t => t.TextContent).Take(2));
         Assert.Contains("Shop Sales", (await api.LoadTargetMastersAsync()).Ledgers);
 
-        var again = await RunAsync(api, await SessionAsync(api, receiptCredit: "1000", duplicateMode: "Skip"), dryRun: false);
+        cut.FindAll("button").Single(b => b.TextContent == "Save report").Click();
+        var path = cut.WaitForElement("code").TextContent;
+        var report = await File.ReadAllTextAsync(path);
+        Assert.Contains("Accounts,3,3,0,0,OK", report);
+        Assert.Contains("Vouchers,2,1,0,0,OK", report);
+        Assert.Contains("Opening trial balance,Debit 5,000.00,Credit 5,000.00", report);
+    }
+
+    [Fact]
+    public async Task A_second_import_leaving_records_as_they_are_skips_them()
+    {
+        var (_, api) = await AppFixture.SignInAsync("ravi", "ravi@123", 201);
+        var first = await RunAsync(api, await SessionAsync(api, receiptCredit: "1000"), dryRun: false);
+        Assert.True(first.Committed);
+
+        var skip = await SessionAsync(api, receiptCredit: "1000", duplicateMode: "Skip");
+        var again = await RunAsync(api, skip, dryRun: false);
+        skip.Settings.DuplicateMode = "Update";
+
         Assert.True(again.Committed);
         Assert.Equal(3, again.Sections.Single(s => s.Name == "Accounts").Skipped);
         Assert.Equal(1, again.Sections.Single(s => s.Name == "Vouchers").Skipped);
     }
 
-    static (int Created, int Updated) Counts(ServerOutcome o, string section) =>
-        o.Sections.Where(s => s.Name == section).Select(s => (s.Created, s.Updated)).Single();
+    static string Status(ServerOutcome o, string section) => o.Sections.Single(s => s.Name == section).Status;
 
     [Fact]
-    public async Task A_cancelled_import_keeps_nothing()
+    public async Task An_import_cancelled_while_it_runs_keeps_nothing()
     {
         var (_, api) = await AppFixture.SignInAsync("asha", "asha@123", 102);
-        var session = await SessionAsync(api, receiptCredit: "1000");
-        using var cancel = new CancellationTokenSource(TimeSpan.FromMilliseconds(200));
+        var session = await SessionAsync(api, receiptCredit: "1000", moreLedgers: 4000);
+        using var cancel = new CancellationTokenSource();
+        var running = new Progress<RunProgress>(p => { if (p.Detail?.EndsWith(" records") == true) cancel.Cancel(); });
 
-        var outcome = await RunAsync(api, session, dryRun: false, cancel.Token);
+        var outcome = await RunAsync(api, session, dryRun: false, cancel.Token, running);
 
         Assert.Equal("Import cancelled - Norbeza rolls back anything it had started.", outcome.Failure);
-        await Task.Delay(1500);
-        Assert.DoesNotContain("Cash", (await api.LoadTargetMastersAsync()).Ledgers);
+        await Task.Delay(500);
+        Assert.DoesNotContain("Expense 1", (await api.LoadTargetMastersAsync()).Ledgers);
     }
 }
