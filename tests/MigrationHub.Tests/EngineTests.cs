@@ -16,10 +16,9 @@ public class EngineTests
     }
 
     [Fact]
-    public async Task Csv_under_a_title_is_read_mapped_built_and_checked()
+    public async Task A_csv_is_read_mapped_built_and_checked()
     {
         var path = Csv("customers.csv",
-            "Sharma Traders - Customer list\n\n" +
             "Party Name,GSTIN,Mobile,Opening Balance,Dr/Cr\n" +
             "Asha Stores,23ABCDE1234F1Z5,9876543210,\"1,200.50\",Dr\n" +
             "Bharat Mart,NOT-A-GSTIN,9876500000,300,Cr\n");
@@ -27,7 +26,7 @@ public class EngineTests
         var read = await SourceLoader.ReadFilesAsync([path]);
         var table = Assert.Single(read.Tables);
         Assert.Equal(["Party Name", "GSTIN", "Mobile", "Opening Balance", "Dr/Cr"], table.Headers);
-        Assert.Equal([4, 5], table.RowNos);
+        Assert.Equal([2, 3], table.RowNos);
 
         var mapping = MappingEngine.Analyse(table);
         Assert.Equal("parties", mapping.Section);
@@ -44,8 +43,22 @@ public class EngineTests
         var report = Validator.Validate(build, Year);
         var gstin = Assert.Single(report.Issues, i => i.Field == "Gstin");
         Assert.Equal(Severity.Warning, gstin.Severity);
-        Assert.Equal("customers.csv · row 5", gstin.Where);
+        Assert.Equal("customers.csv · row 3", gstin.Where);
         var tally = Assert.Single(report.Issues, i => i.Severity == Severity.Error);
         Assert.Contains("900.50 too much on the debit side", tally.Message);
+    }
+
+    [Fact]
+    public void The_package_carries_amounts_typed_in_separate_debit_and_credit_columns_as_numbers()
+    {
+        var table = new RawTable { Name = "Ledgers", Origin = "ledgers.csv", Headers = ["Ledger Name", "Under", "Debit", "Credit"],
+            Rows = [["Cash", "Cash-in-Hand", "Rs. 700", ""], ["Capital", "Capital Account", "", "700.00 Cr"]] };
+        var build = PackageBuilder.Build([MappingEngine.Analyse(table)], new Overrides());
+        Assert.Equal(0, Validator.Validate(build, Year).Errors);
+
+        var package = System.Text.Json.JsonSerializer.SerializeToNode(PackageBuilder.ToPackage(build, 1, Year.Start, true, "Update", "AutoCreate"))!;
+
+        var rows = package["sections"]!["accounts"]!.AsArray();
+        Assert.Equal(("700", "700"), ((string?)rows[0]!["OpeningDebit"], (string?)rows[1]!["OpeningCredit"]));
     }
 }

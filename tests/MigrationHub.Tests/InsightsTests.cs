@@ -1,78 +1,73 @@
 using System.Text;
-using GalvoTro.Accounting.MigrationHub.Engine;
-using GalvoTro.Accounting.MigrationHub.Services;
-using UploadFlow;
+using Bunit;
+using GalvoTro.Accounting.MigrationHub.Components.Pages;
 
 namespace MigrationHub.Tests;
 
-/// <summary>The upload wizard's Business Insights branch and its history, against the Norbeza stand-in.</summary>
+/// <summary>The Upload page's Business Insights branch and its history, against the Norbeza stand-in.</summary>
 [Collection("App")]
 public class InsightsTests
 {
-    const string Vouchers =
-        "EntryType,VoucherNo,VoucherDate,LedgerName,LedgerGroup,Debit,Credit,Narration,BillNo\n" +
-        "RECEIPT,R-1,12/04/2025,Cash,Cash-in-Hand,1000,,,\n" +
-        "RECEIPT,R-1,12/04/2025,Mehta General Store,Sundry Debtors,,1000,,\n" +
-        "PAYMENT,P-1,31/13/2025,cash,Cash-in-Hand,,500,,\n" +
-        "PAYMENT,P-2,02/03/2025,Rent,Indirect Expenses,500,,,\n";
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
 
-    static async Task<(HubUploadHost Host, UploadClient Client, InsightsApi History, YearChoice Year)> OpenAsync()
+    static readonly byte[] Vouchers = Encoding.UTF8.GetBytes(
+        "EntryType,VoucherNo,VoucherDate,Ledger Account,LedgerGroup,Debit,Credit\n" +
+        "RECEIPT,R-1,12/04/2025,Cash,Cash-in-Hand,1000,\n" +
+        "RECEIPT,R-1,12/04/2025,Mehta General Store,Sundry Debtors,,1000\n" +
+        "PAYMENT,P-1,31/13/2025,cash,Cash-in-Hand,,500\n" +
+        "PAYMENT,P-2,02/03/2025,Rent,Indirect Expenses,500,\n");
+
+    static async Task<(BunitContext Ctx, IRenderedComponent<Insights> Page)> UploadAsync()
     {
-        var (auth, api) = await AppFixture.SignInAsync("ravi", "ravi@123", 201);
-        var host = new HubUploadHost(auth, api, new MigrationSession(new MigrationSettings()));
-        var client = new UploadClient(host);
-        var year = (await client.YearsAsync()).Value!.Single(y => y.StartYear == 2025);
-        return (host, client, new InsightsApi(api), year);
+        var (ctx, page) = await UploadTests.OpenAsync("ravi", "ravi@123", "Kumar Stores", "Only Business Insights");
+        UploadTests.Pick(page, "vouchers.csv", Vouchers);
+        UploadTests.Click(page, "Read and check 4 rows");
+        page.WaitForAssertion(() => Assert.Contains("Match your columns", page.Markup), Wait);
+        return (ctx, page);
     }
 
-    [Fact]
-    public async Task An_upload_is_detected_checked_mended_committed_and_undone()
-    {
-        var (_, client, history, year) = await OpenAsync();
-        var file = Encoding.UTF8.GetBytes(Vouchers);
-
-        var sheet = Assert.Single((await client.BiDetectAsync("vouchers.csv", file)).Value!.Sheets);
-        Assert.Equal(("B", 4), (sheet.Format, sheet.Rows));
-
-        var op = Guid.NewGuid().ToString("N");
-        var review = (await client.BiStartAsync("vouchers.csv", file, "B", sheet.Name, "", op, year)).Value!;
-        Assert.Equal((1, 1, 1), (review.Errors, review.OutsideYear, review.Skipped));
-        Assert.Equal(["LedgerName"], review.SameNames.Select(s => s.Field));
-        Assert.Equal("Date is not a date", Assert.Single(review.Issues).Message);
-        var feed = (await client.BiProgressAsync(op, 0))!.Feed;
-        Assert.Equal(Enumerable.Range(1, feed.Count).Select(i => (long)i), feed.Select(f => f.Sequence));
-        Assert.Contains(feed, f => f is { Status: "Error", RowNo: 4 });
-
-        review = (await client.BiChangeAsync(review.BatchId, new { fix = new[] { new { field = "VoucherDate", from = "31/13/2025", to = "" } } }, "op2")).Value!;
-        Assert.Equal((0, 2), (review.Errors, review.Skipped));
-        var errors = (await client.BiRowsAsync(review.BatchId, "Skipped", 1)).Value!;
-        Assert.Equal([4, 5], errors.Data.Select(r => r.RowNo));
-
-        var loaded = (await client.BiCommitAsync(review.BatchId, replacePeriod: false, "op3")).Value!;
-        Assert.Equal(("Done", 2, new DateOnly(2025, 4, 12)), (loaded.Status, loaded.RowsLoaded, loaded.PeriodFrom));
-        Assert.Contains((await history.HistoryAsync()).Value!, b => b.BatchId == loaded.BatchId && b.Status == "Done");
-
-        var undone = await history.UndoAsync(loaded.BatchId);
-        Assert.Equal("Undone", undone.Value!.Status);
-        Assert.False((await history.UndoAsync(loaded.BatchId)).Ok);
-    }
+    static string Count(IRenderedComponent<Insights> page, string label) =>
+        page.FindAll("button.upl-count").Single(c => c.TextContent.EndsWith(label)).QuerySelector("strong")!.TextContent;
 
     [Fact]
-    public async Task The_files_the_app_writes_from_a_source_are_detected_in_their_formats()
+    public async Task An_upload_is_matched_mended_committed_undone_listed_with_the_books_and_remembered()
     {
-        var (auth, api) = await AppFixture.SignInAsync("ravi", "ravi@123", 201);
-        var session = new MigrationSession(new MigrationSettings());
-        var read = new SourceReadResult();
-        read.Tables.Add(new RawTable { Name = "Bills", Origin = "b.csv", KnownSection = "bills", Headers = ["Type", "PartyCode", "BillNo", "BillDate", "ItemCode", "Qty", "Rate"], Rows = [["Sales", "Mehta", "S-1", "2025-04-05", "Rice", "2", "450"]] });
-        read.Tables.Add(new RawTable { Name = "Vouchers", Origin = "v.csv", KnownSection = "vouchers", Headers = ["Type", "VoucherNo", "Date", "Ledger", "Debit", "Credit"], Rows = [["Receipt", "R-1", "2025-04-10", "Cash", "800", ""], ["Receipt", "R-1", "", "Mehta", "", "800"]] });
-        session.LoadSource("csv", "Excel / CSV", read);
-        var host = new HubUploadHost(auth, api, session);
-        var client = new UploadClient(host);
+        // The books hold Cash once this import is committed; it is listed in the history as well.
+        var (_, api) = await AppFixture.SignInAsync("ravi", "ravi@123", 201);
+        Assert.True((await MigrationTests.RunAsync(api, await MigrationTests.SessionAsync(api, receiptCredit: "1000"), dryRun: false)).Committed);
+        var (ctx, page) = await UploadAsync();
+        await using var _ = ctx;
 
-        var files = host.SourceFiles;
+        await page.InvokeAsync(() => page.Find(".upl-suggest").Click());
+        UploadTests.Click(page, "Apply my changes and check again");
+        UploadTests.Click(page, "Columns are right");
+        page.WaitForAssertion(() => Assert.Contains("Check your data", page.Markup), Wait);
+        Assert.Equal(("1", "1"), (Count(page, "Errors"), Count(page, "Left out")));
+        Assert.Contains("Date is not a date", page.Markup);
+        Assert.Contains("Names not seen before: items 0, parties 0, ledgers 1.", page.Markup);
 
-        Assert.Equal(["A", "B"], files.Select(f => f.Format));
-        foreach (var f in files)
-            Assert.Equal(f.Format, Assert.Single((await client.BiDetectAsync(f.Name, f.Content)).Value!.Sheets).Format);
+        await page.InvokeAsync(() => page.FindAll("select").First(s => s.InnerHtml.Contains("Choose…")).Change("VoucherNo"));
+        await page.InvokeAsync(() => page.Find("input[maxlength]").Change("P-1"));
+        UploadTests.Click(page, "Leave these rows out");
+        page.WaitForAssertion(() => Assert.Equal(("0", "2"), (Count(page, "Errors"), Count(page, "Left out"))), Wait);
+        Assert.DoesNotContain("Date is not a date", page.Markup);
+
+        UploadTests.Click(page, "Continue with 2 rows");
+        UploadTests.Click(page, "Import 2 rows");
+        page.WaitForAssertion(() => Assert.Contains("2 rows are in Business Insights", page.Markup), Wait);
+        UploadTests.Click(page, "Undo this upload");
+        page.WaitForAssertion(() => Assert.Contains("The upload was removed", page.Markup), Wait);
+
+        var history = ctx.Render<Insights>();
+        UploadTests.Click(history, "Business Insights history");
+        history.WaitForAssertion(() => Assert.NotEmpty(history.FindAll("tbody tr")), Wait);
+        var rows = history.FindAll("tbody tr").Select(r => r.Children.Select(c => c.TextContent).ToArray()).ToList();
+        Assert.Equal(["Upload", "vouchers.csv", "Undone"], new[] { rows[0][1], rows[0][2], rows[0][6] });
+        Assert.Contains(rows, r => r[1] == "Books" && r[2] == "Accounting books" && r[3] == "2025-04-01 to 2026-03-31");
+
+        // The next upload of the same format starts with the column bound by its header.
+        var (again, next) = await UploadAsync();
+        await using var __ = again;
+        Assert.Contains("Ledger Account", next.Find(".upl-need.ok:nth-child(4)").TextContent);
     }
 }

@@ -1,91 +1,122 @@
-using System.Text.Json.Nodes;
-using GalvoTro.Accounting.MigrationHub.Services;
+using System.Text;
+using Bunit;
+using GalvoTro.Accounting.MigrationHub.Components.Pages;
+using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.DependencyInjection;
 using UploadFlow;
 
 namespace MigrationHub.Tests;
 
-/// <summary>The upload wizard's books branch, through UploadClient and the Hub's host, against the Norbeza stand-in.</summary>
+/// <summary>The Upload page's books branch, as a user goes through it, against the Norbeza stand-in.</summary>
 [Collection("App")]
 public class UploadTests
 {
-    static byte[] Books => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "books.xlsx"));
+    static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+    internal static byte[] Books => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "books.xlsx"));
 
-    static async Task<(HubUploadHost Host, UploadClient Client, YearChoice Year)> OpenAsync(string user, string password, int companyId)
+    /// <summary>The Upload page with its company, year and destination chosen.</summary>
+    internal static async Task<(BunitContext Ctx, IRenderedComponent<Insights> Page)> OpenAsync(string user, string password, string company, string destination)
     {
-        var (auth, api) = await AppFixture.SignInAsync(user, password, companyId);
-        var host = new HubUploadHost(auth, api, new MigrationSession(new MigrationSettings()));
-        var client = new UploadClient(host);
-        var years = (await client.YearsAsync()).Value!;
-        return (host, client, years.First(y => y.Exists));
+        var ctx = await AppFixture.PagesAsync(user, password);
+        var page = ctx.Render<Insights>();
+        Click(page, company, ".upl-choice");
+        Click(page, "FY 2025-26", ".upl-cards.years .upl-choice");
+        Click(page, destination, ".upl-dest");
+        return (ctx, page);
     }
 
-    /// <summary>What the Check and Import buttons do: the plan's package with the year and settings, as a job, followed to its end.</summary>
-    static async Task<Job> RunAsync(UploadClient client, BooksPlan plan, YearChoice year, bool dryRun)
+    internal static void Pick(IRenderedComponent<Insights> page, string name, byte[] content)
     {
-        var package = (JsonObject)JsonNode.Parse(plan.Package.ToJsonString())!;
-        package["dryRun"] = dryRun;
-        package["financialYearId"] = year.Id;
-        package["duplicateMode"] = "Update";
-        package["missingItemPolicy"] = "AutoCreate";
-        var job = (await client.StartJobAsync(package)).Value!;
-        while (job.Running)
-        {
-            await Task.Delay(200);
-            job = (await client.JobAsync(job.Id)).Value!;
-        }
-        return job;
+        page.WaitForAssertion(() => page.FindComponent<InputFile>(), Wait);
+        page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(content, name));
     }
 
-    [Fact]
-    public async Task The_host_decodes_what_a_file_really_holds()
+    /// <summary>Finds and clicks at once, on the page's own dispatcher, so a render in between cannot swap the button.</summary>
+    internal static void Click(IRenderedComponent<Insights> page, string text, string selector = "button") =>
+        page.WaitForAssertion(() => page.InvokeAsync(() => page.FindAll(selector).First(b => b.TextContent.Contains(text) && !b.HasAttribute("disabled")).Click()).GetAwaiter().GetResult(), Wait);
+
+    static AngleSharp.Dom.IElement Select(IRenderedComponent<Insights> page, string option) => page.FindAll("select").First(s => s.InnerHtml.Contains(option));
+
+    static void Matched(IRenderedComponent<Insights> page) =>
+        page.WaitForAssertion(() => Assert.Contains("Match your sheets and columns", page.Markup), Wait);
+
+    static void Applied(IRenderedComponent<Insights> page, string button)
     {
-        var (host, _, _) = await OpenAsync("asha", "asha@123", 101);
-        Assert.Null(host.DecodeUpload("books.xlsx", Books).Error);
-        Assert.Equal("books.xlsx is not an Excel workbook, though its name says so.", host.DecodeUpload("books.xlsx", "a,b\n1,2"u8.ToArray()).Error);
-        Assert.Null(host.DecodeUpload("ledgers.csv", "a,b\n1,2"u8.ToArray()).Error);
-        Assert.Equal("ledgers.csv is not a text file, though its name says CSV.", host.DecodeUpload("ledgers.csv", Books).Error);
-    }
-
-    [Fact]
-    public async Task Prepare_proposes_per_sheet_and_applies_the_persons_choices()
-    {
-        var (_, client, _) = await OpenAsync("asha", "asha@123", 101);
-
-        var plan = (await client.BooksPrepareAsync("books.xlsx", Books, [])).Value!;
-        Assert.Equal(["accounts", "parties", "items", "bills"], plan.Sheets.Select(s => s.Section));
-        var bills = plan.Sheets.Single(s => s.Name == "Bills");
-        Assert.Equal(["Type"], bills.Missing);
-
-        var choices = new List<BooksChoice>
-        {
-            new() { Sheet = "Items", Section = "" },
-            new() { Sheet = "Bills", Fixed = { ["Type"] = "Sales" }, Columns = { [5] = "" } },
-        };
-        plan = (await client.BooksPrepareAsync("books.xlsx", Books, choices)).Value!;
-
-        bills = plan.Sheets.Single(s => s.Name == "Bills");
-        Assert.Empty(bills.Missing);
-        Assert.Null(bills.Columns[5].Field);
-        Assert.Equal("Sales", bills.Preview[0]["Type"]);
-        Assert.Null(plan.Sheets.Single(s => s.Name == "Items").Section);
-        Assert.Equal(3 + 1 + 1, plan.Records);
-        Assert.Empty(plan.Package["sections"]!["items"]!.AsArray());
+        Click(page, button);
+        page.WaitForAssertion(() => Assert.DoesNotContain("Apply my changes", page.Markup), Wait);
+        Matched(page);
     }
 
     [Fact]
-    public async Task A_check_reports_the_sheet_row_and_an_import_commits()
+    public async Task A_workbook_goes_into_the_books_as_matched_and_chosen_on_the_page()
     {
-        var (_, client, year) = await OpenAsync("asha", "asha@123", 101);
-        var wrong = new List<BooksChoice> { new() { Sheet = "Ledgers", Fixed = { ["Group"] = "Nowhere" }, Columns = { [1] = "" } } };
-        var plan = (await client.BooksPrepareAsync("books.xlsx", Books, wrong)).Value!;
+        var (ctx, page) = await OpenAsync("asha", "asha@123", "Sharma Traders", "Accounting App");
+        await using var _ = ctx;
+        Pick(page, "books.xlsx", Books);
+        Matched(page);
 
-        var check = await RunAsync(client, plan, year, dryRun: true);
-        Assert.False(check.Result!.Success);
-        Assert.Contains(check.Result.Errors, e => e is { Section: "Accounts", Row: 5, Field: "Group" });
+        // The ledgers have no RowType column: each row is sent as a ledger, and the preview shows the rows as sent.
+        Assert.Equal("Ledger", Select(page, ">Group<").GetAttribute("value"));
+        Assert.Equal(["5", "Ledger", "Cash", "Cash-in-Hand", "15000", ""], page.FindAll(".upl-details tbody tr")[0].Children.Select(c => c.TextContent));
 
-        plan = (await client.BooksPrepareAsync("books.xlsx", Books, [new() { Sheet = "Bills", Fixed = { ["Type"] = "Sales" } }])).Value!;
-        var import = await RunAsync(client, plan, year, dryRun: false);
-        Assert.True(import.Result is { Success: true, Committed: true });
-        Assert.Equal(3, import.Result.Sections.Single(s => s.Name == "Accounts").Created);
+        Click(page, "Bills", ".upl-choice");
+        await page.InvokeAsync(() => Select(page, ">Purchase<").Change("Sales"));
+        Applied(page, "Apply my changes");
+        Click(page, "Items", ".upl-choice");
+        await page.InvokeAsync(() => Select(page, "Nothing: leave it out").Change(""));
+        page.WaitForAssertion(() => Assert.Contains("5 records will be sent", page.Markup), Wait);
+
+        Click(page, "Check with the books");
+        page.WaitForAssertion(() => Assert.Contains("The check passed", page.Markup), Wait);
+        Click(page, "Continue to import");
+        await page.InvokeAsync(() => page.Find("input[type=checkbox]").Change(true));
+        Click(page, "Import 5");
+        page.WaitForAssertion(() => Assert.Contains("Imported into the books of Sharma Traders", page.Markup), Wait);
+        Assert.Equal(["OK", "OK", "OK"], page.FindAll("td .upl-tag").Select(t => t.TextContent));
+    }
+
+    [Fact]
+    public async Task The_books_refuse_a_file_without_a_header_row_and_their_check_marks_the_rows_in_error()
+    {
+        var (ctx, page) = await OpenAsync("asha", "asha@123", "Sharma Traders", "Accounting App");
+        await using var _ = ctx;
+        Pick(page, "totals.csv", "1,2\n3,4\n"u8.ToArray());
+        page.WaitForAssertion(() => Assert.Contains("totals.csv has no sheet with a header row and data under it.", page.Markup), Wait);
+
+        Pick(page, "books.xlsx", Books);
+        Matched(page);
+        // The ledgers' Under column is not used, so they have no group.
+        await page.InvokeAsync(() => page.FindAll(".upl-pick")[1].Click());
+        await page.InvokeAsync(() => page.Find(".upl-option.none").Click());
+        Click(page, "Bills", ".upl-choice");
+        await page.InvokeAsync(() => Select(page, ">Purchase<").Change("Sales"));
+        Applied(page, "Apply my changes");
+
+        Click(page, "Check with the books");
+        page.WaitForAssertion(() => Assert.Contains("The check found problems", page.Markup), Wait);
+        var accounts = page.FindAll("tr").First(r => r.TextContent.StartsWith("Accounts"));
+        Assert.Equal("upl-tag bad", accounts.QuerySelector(".upl-tag")!.ClassName);
+        Assert.Equal("Errors", accounts.QuerySelector(".upl-tag")!.TextContent);
+        Assert.Equal(["Error", "Error", "Error", "Create"], page.FindAll("details tbody tr").Where(r => r.TextContent.StartsWith("Accounts") || r.TextContent.StartsWith("Parties"))
+            .Select(r => r.QuerySelector(".upl-tag")!.TextContent));
+    }
+
+    [Fact]
+    public async Task The_file_picker_takes_a_Windows_CSV_and_refuses_a_workbook_that_is_not_one()
+    {
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123", 101);
+        var picked = new List<UploadSourceFile>();
+        var picker = ctx.Render<UploadFilePicker>(p => p
+            .Add(f => f.Host, ctx.Services.GetRequiredService<IUploadHost>())
+            .Add(f => f.OnPicked, f => picked.Add(f)));
+        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        var ansi = Encoding.GetEncoding(1252).GetBytes("Ledger Name,Under\nCafé Rent,Indirect Expenses\n");
+
+        picker.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(ansi, "ledgers.csv"));
+        picker.WaitForAssertion(() => Assert.Equal(ansi, Assert.Single(picked).Content), Wait);
+
+        picker.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromText("a,b\n1,2", "books.xlsx"));
+        picker.WaitForAssertion(() => Assert.Contains("books.xlsx is not an Excel workbook, though its name says so.", picker.Markup), Wait);
+        Assert.Single(picked);
     }
 }
