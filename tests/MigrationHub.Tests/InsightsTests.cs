@@ -8,8 +8,6 @@ namespace MigrationHub.Tests;
 [Collection("App")]
 public class InsightsTests
 {
-    static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
-
     static readonly byte[] Vouchers = Encoding.UTF8.GetBytes(
         "EntryType,VoucherNo,VoucherDate,Ledger Account,LedgerGroup,Debit,Credit\n" +
         "RECEIPT,R-1,12/04/2025,Cash,Cash-in-Hand,1000,\n" +
@@ -22,7 +20,7 @@ public class InsightsTests
         var (ctx, page) = await UploadTests.OpenAsync("ravi", "ravi@123", "Kumar Stores", "Only Business Insights");
         UploadTests.Pick(page, "vouchers.csv", Vouchers);
         UploadTests.Click(page, "Read and check 4 rows");
-        page.WaitForAssertion(() => Assert.Contains("Match your columns", page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.Contains("Match your columns", page.Markup), UploadTests.Wait);
         return (ctx, page);
     }
 
@@ -41,7 +39,7 @@ public class InsightsTests
         await page.InvokeAsync(() => page.Find(".upl-suggest").Click());
         UploadTests.Click(page, "Apply my changes and check again");
         UploadTests.Click(page, "Columns are right");
-        page.WaitForAssertion(() => Assert.Contains("Check your data", page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.Contains("Check your data", page.Markup), UploadTests.Wait);
         Assert.Equal(("1", "1"), (Count(page, "Errors"), Count(page, "Left out")));
         Assert.Contains("Date is not a date", page.Markup);
         Assert.Contains("Names not seen before: items 0, parties 0, ledgers 1.", page.Markup);
@@ -49,18 +47,18 @@ public class InsightsTests
         await page.InvokeAsync(() => page.FindAll("select").First(s => s.InnerHtml.Contains("Choose…")).Change("VoucherNo"));
         await page.InvokeAsync(() => page.Find("input[maxlength]").Change("P-1"));
         UploadTests.Click(page, "Leave these rows out");
-        page.WaitForAssertion(() => Assert.Equal(("0", "2"), (Count(page, "Errors"), Count(page, "Left out"))), Wait);
+        page.WaitForAssertion(() => Assert.Equal(("0", "2"), (Count(page, "Errors"), Count(page, "Left out"))), UploadTests.Wait);
         Assert.DoesNotContain("Date is not a date", page.Markup);
 
         UploadTests.Click(page, "Continue with 2 rows");
         UploadTests.Click(page, "Import 2 rows");
-        page.WaitForAssertion(() => Assert.Contains("2 rows are in Business Insights", page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.Contains("2 rows are in Business Insights", page.Markup), UploadTests.Wait);
         UploadTests.Click(page, "Undo this upload");
-        page.WaitForAssertion(() => Assert.Contains("The upload was removed", page.Markup), Wait);
+        page.WaitForAssertion(() => Assert.Contains("The upload was removed", page.Markup), UploadTests.Wait);
 
         var history = ctx.Render<Insights>();
         UploadTests.Click(history, "Business Insights history");
-        history.WaitForAssertion(() => Assert.NotEmpty(history.FindAll("tbody tr")), Wait);
+        history.WaitForAssertion(() => Assert.NotEmpty(history.FindAll("tbody tr")), UploadTests.Wait);
         var rows = history.FindAll("tbody tr").Select(r => r.Children.Select(c => c.TextContent).ToArray()).ToList();
         Assert.Equal(["Upload", "vouchers.csv", "Undone"], new[] { rows[0][1], rows[0][2], rows[0][6] });
         Assert.Contains(rows, r => r[1] == "Books" && r[2] == "Accounting books" && r[3] == "2025-04-01 to 2026-03-31");

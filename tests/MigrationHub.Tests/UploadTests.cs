@@ -11,7 +11,7 @@ namespace MigrationHub.Tests;
 [Collection("App")]
 public class UploadTests
 {
-    static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
+    internal static readonly TimeSpan Wait = TimeSpan.FromSeconds(20);
     internal static byte[] Books => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "books.xlsx"));
 
     /// <summary>The Upload page with its company, year and destination chosen.</summary>
