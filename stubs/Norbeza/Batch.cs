@@ -75,7 +75,7 @@ public sealed class Batch(long id, string fileName, string format, RawTable tabl
         if (change["remember"] is JsonValue remember && (bool)remember)
             lock (company.Lock)
                 company.BiChoices[Format] = new(table.Headers.Select((h, i) => (h, i)).Where(x => x.h.Length > 0).DistinctBy(x => x.h)
-                        .ToDictionary(x => x.h, x => _columns.GetValueOrDefault(x.i) ?? ""),
+                    .ToDictionary(x => x.h, x => _columns.GetValueOrDefault(x.i) ?? ""),
                     DefaultType, DateOrder, new(_defaults, StringComparer.OrdinalIgnoreCase), [.. _merges], [.. _leftOut]);
     }
 

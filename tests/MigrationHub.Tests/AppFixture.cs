@@ -35,9 +35,9 @@ public sealed class AppFixture : IAsyncLifetime
     }
 
     /// <summary>A signed-in client on the company, as the Target page leaves it.</summary>
-    public static async Task<(AuthService Auth, MigrationApi Api)> SignInAsync(string user, string password, int company)
+    public static async Task<(AuthService Auth, MigrationApi Api)> SignInAsync(string user, string password, int company, HttpClient? http = null)
     {
-        var auth = new AuthService(new SessionStore(), new HttpClient());
+        var auth = new AuthService(new SessionStore(), http ?? new HttpClient());
         Assert.True((await auth.LoginAsync(user, password)).Success);
         Assert.True((await auth.SelectCompanyAsync(company)).Success);
         return (auth, new MigrationApi(auth));

@@ -28,11 +28,14 @@ public class EngineTests
         Assert.Equal(["Party Name", "GSTIN", "Mobile", "Opening Balance", "Dr/Cr"], table.Headers);
         Assert.Equal([2, 3], table.RowNos);
 
-        var mapping = MappingEngine.Analyse(table);
+        var session = new MigrationSession(new MigrationSettings()) { Fy = Year };
+        session.LoadSource("csv", "Excel / CSV", read);
+
+        var mapping = Assert.Single(session.Mappings);
         Assert.Equal("parties", mapping.Section);
         Assert.Equal("Customer", mapping.Constants["Type"]);
 
-        var build = PackageBuilder.Build([mapping], new Overrides());
+        var build = session.Build!;
         Assert.Equal(2, build.Rows.Count);
         var asha = build.Rows[0];
         Assert.Equal("1200.5", asha.Get("OpeningDebit"));
@@ -40,7 +43,7 @@ public class EngineTests
         Assert.Equal("ASHASTORES", asha.Get("Code"));
         Assert.Equal("300", build.Rows[1].Get("OpeningCredit"));
 
-        var report = Validator.Validate(build, Year);
+        var report = session.Local!;
         var gstin = Assert.Single(report.Issues, i => i.Field == "Gstin");
         Assert.Equal(Severity.Warning, gstin.Severity);
         Assert.Equal("customers.csv · row 3", gstin.Where);

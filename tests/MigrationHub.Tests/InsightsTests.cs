@@ -1,6 +1,8 @@
 using System.Text;
 using Bunit;
 using GalvoTro.Accounting.MigrationHub.Components.Pages;
+using GalvoTro.Accounting.MigrationHub.Services;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace MigrationHub.Tests;
 
@@ -17,7 +19,8 @@ public class InsightsTests
 
     static async Task<(BunitContext Ctx, IRenderedComponent<Insights> Page)> UploadAsync()
     {
-        var (ctx, page) = await UploadTests.OpenAsync("ravi", "ravi@123", "Kumar Stores", "Only Business Insights");
+        var ctx = await AppFixture.PagesAsync("ravi", "ravi@123");
+        var page = UploadTests.Open(ctx, "Kumar Stores", "Only Business Insights");
         UploadTests.Pick(page, "vouchers.csv", Vouchers);
         UploadTests.Click(page, "Read and check 4 rows");
         page.WaitForAssertion(() => Assert.Contains("Match your columns", page.Markup), UploadTests.Wait);
@@ -67,5 +70,31 @@ public class InsightsTests
         var (again, next) = await UploadAsync();
         await using var __ = again;
         Assert.Contains("Ledger Account", next.Find(".upl-need.ok:nth-child(4)").TextContent);
+
+        // Imported again with those choices, it is taken back through the history's Remove, in two clicks.
+        UploadTests.Click(next, "Columns are right");
+        UploadTests.Click(next, "Continue with 2 rows");
+        UploadTests.Click(next, "Import 2 rows");
+        next.WaitForAssertion(() => Assert.Contains("2 rows are in Business Insights", next.Markup), UploadTests.Wait);
+        var removing = again.Render<Insights>();
+        UploadTests.Click(removing, "Business Insights history");
+        UploadTests.Click(removing, "Remove");
+        UploadTests.Click(removing, "Click again to remove");
+        removing.WaitForAssertion(() => Assert.Equal(["vouchers.csv", "Undone"], removing.FindAll("tbody tr")[0].Children.Select(c => c.TextContent).Where((_, i) => i is 2 or 6)), UploadTests.Wait);
+    }
+
+    [Fact]
+    public async Task Vouchers_the_app_already_read_are_offered_and_checked_without_a_file()
+    {
+        await using var ctx = await AppFixture.PagesAsync("ravi", "ravi@123", 201);
+        await MigrationTests.SessionAsync(ctx.Services.GetRequiredService<MigrationApi>(), receiptCredit: "1000", session: ctx.Services.GetRequiredService<MigrationSession>());
+        var page = UploadTests.Open(ctx, "Kumar Stores", "Only Business Insights");
+
+        UploadTests.Click(page, "Vouchers from books.xlsx", ".upl-choice");
+        UploadTests.Click(page, "Read and check 2 rows");
+        UploadTests.Click(page, "Columns are right");
+
+        page.WaitForAssertion(() => Assert.Contains("Check your data", page.Markup), UploadTests.Wait);
+        Assert.Equal("2", Count(page, "Ready"));
     }
 }

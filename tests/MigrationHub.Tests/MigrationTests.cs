@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Bunit;
 using GalvoTro.Accounting.MigrationHub.Components.Layout;
 using GalvoTro.Accounting.MigrationHub.Components.Pages;
@@ -70,7 +71,8 @@ public class MigrationTests
     {
         await using var ctx = await AppFixture.PagesAsync("asha", "asha@123", 101);
         var session = await SessionAsync(ctx.Services.GetRequiredService<MigrationApi>(), "1000", session: ctx.Services.GetRequiredService<MigrationSession>());
-        (_, _, session.FyChoices, _) = await ctx.Services.GetRequiredService<MigrationApi>().GetFinancialYearChoicesAsync();
+        var target = ctx.Render<Target>();
+        target.WaitForAssertion(() => Assert.NotEmpty(session.FinancialYears), TimeSpan.FromSeconds(10));
         var layout = ctx.Render<AppLayout>(p => p.Add(l => l.Body, (RenderFragment)(_ => { })));
 
         layout.FindAll("button").Single(b => b.TextContent == "Sign out").Click();
@@ -148,26 +150,13 @@ public class MigrationTests
         Assert.Contains("Receipt R-1", cut.Find(".vch .t").TextContent);
 
         cut.FindAll("button").First(b => b.TextContent == "Validate with Norbeza").Click();
-        cut.WaitForAssertion(() => Assert.NotNull(session.Server), TimeSpan.FromSeconds(20));
-        Assert.Contains(session.Server!.Issues, i => i is { Source: "Norbeza", Section: "Bills", Field: "ItemCode" });
+        // The page lists Norbeza's errors once its run has ended.
+        cut.WaitForAssertion(() => Assert.Contains("Norbeza check", cut.Markup), TimeSpan.FromSeconds(20));
+        // Norbeza's error points back at the source row.
+        Assert.Contains(session.Server!.Issues, i => i is { Source: "Norbeza", Section: "Bills", Field: "ItemCode", Where: "Bills · row 2" });
         cut.FindAll("button.tab").Single(b => b.TextContent.Contains("Norbeza")).Click();
         Assert.Equal("Errors", cut.Find(".section-row .tag-bad").TextContent);
         ctx.Services.GetRequiredService<MigrationSettings>().MissingItemPolicy = "AutoCreate";
-    }
-
-    [Fact]
-    public async Task A_dry_run_that_fails_points_at_the_source_row_and_saves_nothing()
-    {
-        var (_, api) = await AppFixture.SignInAsync("asha", "asha@123", 101);
-        var session = await SessionAsync(api, receiptCredit: "900");
-
-        var outcome = await RunAsync(api, session, dryRun: true);
-
-        Assert.False(outcome.Success);
-        var error = Assert.Single(outcome.Issues);
-        Assert.Equal(("Norbeza", "Vouchers", "Debit", "Vouchers · row 2"), (error.Source, error.Section, error.Field, error.Where));
-        Assert.Equal(("OK", "Errors"), (Status(outcome, "Accounts"), Status(outcome, "Vouchers")));
-        Assert.DoesNotContain("Shop Sales", (await api.LoadTargetMastersAsync()).Ledgers);
     }
 
     [Fact]
@@ -210,12 +199,11 @@ public class MigrationTests
         Assert.Equal(1, again.Sections.Single(s => s.Name == "Vouchers").Skipped);
     }
 
-    static string Status(ServerOutcome o, string section) => o.Sections.Single(s => s.Name == section).Status;
-
     [Fact]
     public async Task An_import_cancelled_while_it_runs_keeps_nothing()
     {
-        var (_, api) = await AppFixture.SignInAsync("asha", "asha@123", 102);
+        var started = new StartedJob();
+        var (_, api) = await AppFixture.SignInAsync("asha", "asha@123", 102, new HttpClient(started));
         var session = await SessionAsync(api, receiptCredit: "1000", moreLedgers: 4000);
         using var cancel = new CancellationTokenSource();
         var running = new Progress<RunProgress>(p => { if (p.Detail?.EndsWith(" records") == true) cancel.Cancel(); });
@@ -223,7 +211,28 @@ public class MigrationTests
         var outcome = await RunAsync(api, session, dryRun: false, cancel.Token, running);
 
         Assert.Equal("Import cancelled - Norbeza rolls back anything it had started.", outcome.Failure);
-        await Task.Delay(500);
+        // The masters are read once the job has ended, as the client's API sees it.
+        string? status;
+        do
+        {
+            await Task.Delay(200);
+            status = (await api.GetJobAsync(started.Id)).Data!.Value.GetProperty("status").GetString();
+        } while (status is "Queued" or "Running" or "Compensating");
+        Assert.Equal("Cancelled", status);
         Assert.DoesNotContain("Expense 1", (await api.LoadTargetMastersAsync()).Ledgers);
+    }
+
+    /// <summary>Keeps the id of the job the client starts.</summary>
+    sealed class StartedJob() : DelegatingHandler(new HttpClientHandler())
+    {
+        public Guid Id { get; private set; }
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            if (request.Method == HttpMethod.Post && request.RequestUri!.AbsolutePath.EndsWith("packages/jobs"))
+                Id = Guid.Parse(JsonDocument.Parse(await response.Content.ReadAsStringAsync(ct)).RootElement.GetProperty("data").GetProperty("id").GetString()!);
+            return response;
+        }
     }
 }

@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
@@ -45,20 +46,26 @@ public class StartTests(AppFixture fixture)
         listener.Start();
         var url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/";
         listener.Stop();
-        Environment.SetEnvironmentVariable("MIGRATIONHUB_DATA", fixture.DataFolder);
+        var start = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "MigrationHub"), ["--urls", url]) { RedirectStandardOutput = true };
+        start.Environment["MIGRATIONHUB_DATA"] = fixture.DataFolder;
 
-        var running = GalvoTro.Accounting.MigrationHub.Linux.Program.Main(["--urls", url, "--applicationName", "MigrationHub"]);
-
-        using var http = new HttpClient();
-        string? page = null;
-        for (var i = 0; i < 150 && page is null && !running.IsCompleted; i++)
-            try { page = await http.GetStringAsync(url); }
-            catch (HttpRequestException) { await Task.Delay(200); }
-        if (running.IsFaulted) await running;
-        Assert.Contains("<div id=\"app\">", page);
-        Assert.Contains("css/app.css", page);
-        Assert.Contains("Norbeza", page);
-        Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(url + "_framework/blazor.web.js")).StatusCode);
+        using var running = Process.Start(start)!;
+        try
+        {
+            using var http = new HttpClient();
+            string? page = null;
+            for (var i = 0; i < 150 && page is null && !running.HasExited; i++)
+                try { page = await http.GetStringAsync(url); }
+                catch (HttpRequestException) { await Task.Delay(200); }
+            Assert.Contains("<div id=\"app\">", page);
+            Assert.Contains("css/app.css", page);
+            Assert.Contains("Norbeza", page);
+            Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(url + "_framework/blazor.web.js")).StatusCode);
+        }
+        finally
+        {
+            running.Kill(entireProcessTree: true);
+        }
     }
 
     [Fact]
@@ -95,19 +102,19 @@ public class StartTests(AppFixture fixture)
     }
 
     [Fact]
-    public void Migration_settings_are_kept_in_preferences_across_instances()
+    public async Task The_home_page_s_migration_settings_are_kept_for_the_next_start()
     {
-        var settings = new MigrationSettings();
-        var changes = 0;
-        settings.Changed += () => changes++;
-        settings.DuplicateMode = "Skip";
-        settings.MissingItemPolicy = "Reject";
-        Assert.Equal(2, changes);
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123", 101);
+        var home = ctx.Render<Home>();
+
+        home.FindAll("button").Single(b => b.TextContent == "Leave it as it is").Click();
+        home.FindAll("button").Single(b => b.TextContent == "Treat as an error").Click();
 
         var later = new MigrationSettings();
         Assert.Equal(("Skip", "Reject"), (later.DuplicateMode, later.MissingItemPolicy));
+        // Any other value reads as "Update".
         later.DuplicateMode = "anything else";
-        later.MissingItemPolicy = "AutoCreate";
         Assert.Equal("Update", new MigrationSettings().DuplicateMode);
+        home.FindAll("button").Single(b => b.TextContent == "Create the item").Click();
     }
 }

@@ -1,6 +1,7 @@
 using Bunit;
 using GalvoTro.Accounting.MigrationHub.Services;
 using Microsoft.AspNetCore.Components.Forms;
+using Microsoft.Extensions.DependencyInjection;
 using UploadFlow;
 
 namespace MigrationHub.Tests;
@@ -12,11 +13,11 @@ public class UploadFlowTests
     [Fact]
     public async Task Going_back_from_the_columns_asks_first_and_another_company_resets_the_year()
     {
-        var (auth, api) = await AppFixture.SignInAsync("asha", "asha@123", 101);
-        var session = new MigrationSession(new MigrationSettings()) { Fy = new(1, "FY 2025-26", new(2025, 4, 1), new(2026, 3, 31)) };
-        await using var ctx = new BunitContext();
-        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-        var cut = ctx.Render<DataUploadFlow>(p => p.Add(f => f.Host, new HubUploadHost(auth, api, session)));
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123", 101);
+        var auth = ctx.Services.GetRequiredService<AuthService>();
+        var session = ctx.Services.GetRequiredService<MigrationSession>();
+        session.Fy = new(1, "FY 2025-26", new(2025, 4, 1), new(2026, 3, 31));
+        var cut = ctx.Render<DataUploadFlow>(p => p.Add(f => f.Host, ctx.Services.GetRequiredService<IUploadHost>()));
 
         cut.WaitForElement(".upl-choice").Click();
         cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".upl-cards.years .upl-choice")), TimeSpan.FromSeconds(10));

@@ -15,14 +15,13 @@ public class UploadTests
     internal static byte[] Books => File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "books.xlsx"));
 
     /// <summary>The Upload page with its company, year and destination chosen.</summary>
-    internal static async Task<(BunitContext Ctx, IRenderedComponent<Insights> Page)> OpenAsync(string user, string password, string company, string destination)
+    internal static IRenderedComponent<Insights> Open(BunitContext ctx, string company, string destination)
     {
-        var ctx = await AppFixture.PagesAsync(user, password);
         var page = ctx.Render<Insights>();
         Click(page, company, ".upl-choice");
         Click(page, "FY 2025-26", ".upl-cards.years .upl-choice");
         Click(page, destination, ".upl-dest");
-        return (ctx, page);
+        return page;
     }
 
     internal static void Pick(IRenderedComponent<Insights> page, string name, byte[] content)
@@ -50,8 +49,8 @@ public class UploadTests
     [Fact]
     public async Task A_workbook_goes_into_the_books_as_matched_and_chosen_on_the_page()
     {
-        var (ctx, page) = await OpenAsync("asha", "asha@123", "Sharma Traders", "Accounting App");
-        await using var _ = ctx;
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123");
+        var page = Open(ctx, "Sharma Traders", "Accounting App");
         Pick(page, "books.xlsx", Books);
         Matched(page);
 
@@ -78,8 +77,8 @@ public class UploadTests
     [Fact]
     public async Task The_books_refuse_a_file_without_a_header_row_and_their_check_marks_the_rows_in_error()
     {
-        var (ctx, page) = await OpenAsync("asha", "asha@123", "Sharma Traders", "Accounting App");
-        await using var _ = ctx;
+        await using var ctx = await AppFixture.PagesAsync("asha", "asha@123");
+        var page = Open(ctx, "Sharma Traders", "Accounting App");
         Pick(page, "totals.csv", "1,2\n3,4\n"u8.ToArray());
         page.WaitForAssertion(() => Assert.Contains("totals.csv has no sheet with a header row and data under it.", page.Markup), Wait);
 

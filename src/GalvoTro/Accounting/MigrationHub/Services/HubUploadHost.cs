@@ -112,8 +112,8 @@ public sealed class HubUploadHost(AuthService auth, MigrationApi api, MigrationS
     }
 
     /// <summary>
-    /// Only a decoder can say what an upload holds: a .xlsx must be a workbook package and a .csv
-    /// text (UTF-8, or else read as Windows-1252 as TabularReader does), or the file is refused with the reason.
+    /// Checks what an upload holds: a .xlsx must be a workbook package with a workbook in it, and any
+    /// other file is taken as CSV text unless it holds NUL bytes; else the file is refused with the reason.
     /// </summary>
     public DecodedUpload DecodeUpload(string name, byte[] content)
     {
@@ -131,7 +131,9 @@ public sealed class HubUploadHost(AuthService auth, MigrationApi api, MigrationS
                 return new(content, $"{name} is not an Excel workbook, though its name says so.");
             }
         }
-        return content.Contains((byte)0) ? new(content, $"{name} is not a text file, though its name says CSV.") : new(content, null);
+        return content.Contains((byte)0)
+            ? new(content, $"{name} is not a text file, though its name says CSV.")
+            : new(content, null);
     }
 
     // What the hub files are built from: the exports this app already knows how to make.
