@@ -75,7 +75,7 @@ public class MigrationTests
         target.WaitForAssertion(() => Assert.NotEmpty(session.FinancialYears), TimeSpan.FromSeconds(10));
         var layout = ctx.Render<AppLayout>(p => p.Add(l => l.Body, (RenderFragment)(_ => { })));
 
-        layout.FindAll("button").Single(b => b.TextContent == "Sign out").Click();
+        await layout.InvokeAsync(() => layout.FindAll("button").Single(b => b.TextContent == "Sign out").ClickAsync(new()));
 
         Assert.False(ctx.Services.GetRequiredService<AuthService>().IsSignedIn);
         Assert.EndsWith("/welcome", ctx.Services.GetRequiredService<NavigationManager>().Uri);
@@ -92,9 +92,9 @@ public class MigrationTests
         var session = ctx.Services.GetRequiredService<MigrationSession>();
         var cut = ctx.Render<Target>();
 
-        cut.WaitForAssertion(() => cut.FindAll("button.list-row").First(b => b.TextContent.Contains("Verma Retail")).Click(), TimeSpan.FromSeconds(10));
-        cut.WaitForAssertion(() => cut.FindAll("button.list-row").First(b => b.TextContent.Contains("FY 2024-25") && b.TextContent.Contains("Not created yet")).Click(), TimeSpan.FromSeconds(10));
-        cut.FindAll("button").Single(b => b.TextContent == "Create FY 2024-25").Click();
+        UploadTests.Click(cut, "Verma Retail", "button.list-row");
+        UploadTests.Click(cut, "FY 2024-25", "button.list-row");
+        UploadTests.Click(cut, "Create FY 2024-25");
 
         cut.WaitForAssertion(() => Assert.Equal("FY 2024-25", session.Fy?.Name), TimeSpan.FromSeconds(10));
         Assert.Equal(102, ctx.Services.GetRequiredService<AuthService>().CompanyId);
@@ -154,7 +154,7 @@ public class MigrationTests
         cut.WaitForAssertion(() => Assert.Contains("Norbeza check", cut.Markup), TimeSpan.FromSeconds(20));
         // Norbeza's error points back at the source row.
         Assert.Contains(session.Server!.Issues, i => i is { Source: "Norbeza", Section: "Bills", Field: "ItemCode", Where: "Bills · row 2" });
-        cut.FindAll("button.tab").Single(b => b.TextContent.Contains("Norbeza")).Click();
+        UploadTests.Click(cut, "Norbeza", "button.tab");
         Assert.Equal("Errors", cut.Find(".section-row .tag-bad").TextContent);
         ctx.Services.GetRequiredService<MigrationSettings>().MissingItemPolicy = "AutoCreate";
     }
@@ -170,13 +170,14 @@ public class MigrationTests
         var cut = ctx.Render<Import>();
 
         cut.Find("input[type=checkbox]").Change(true);
-        cut.FindAll("button").Single(b => b.TextContent.Contains("Import") && !b.HasAttribute("disabled")).Click();
+        UploadTests.Click(cut, "Import now");
         cut.WaitForAssertion(() => Assert.Contains("Import complete", cut.Markup), TimeSpan.FromSeconds(20));
         Assert.Equal(["OK", "OK"], cut.FindAll(".section-row .tag").Select(t => t.TextContent).Take(2));
         Assert.Contains("Shop Sales", (await api.LoadTargetMastersAsync()).Ledgers);
 
-        cut.FindAll("button").Single(b => b.TextContent == "Save report").Click();
-        var path = cut.WaitForElement("code").TextContent;
+        // The report is read once the click's handler has written it.
+        await cut.InvokeAsync(() => cut.FindAll("button").Single(b => b.TextContent == "Save report").ClickAsync(new()));
+        var path = cut.Find("code").TextContent;
         var report = await File.ReadAllTextAsync(path);
         Assert.Contains("Accounts,3,3,0,0,OK", report);
         Assert.Contains("Vouchers,2,1,0,0,OK", report);

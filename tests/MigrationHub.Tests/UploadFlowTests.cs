@@ -19,24 +19,24 @@ public class UploadFlowTests
         session.Fy = new(1, "FY 2025-26", new(2025, 4, 1), new(2026, 3, 31));
         var cut = ctx.Render<DataUploadFlow>(p => p.Add(f => f.Host, ctx.Services.GetRequiredService<IUploadHost>()));
 
-        cut.WaitForElement(".upl-choice").Click();
-        cut.WaitForAssertion(() => Assert.NotEmpty(cut.FindAll(".upl-cards.years .upl-choice")), TimeSpan.FromSeconds(10));
-        cut.FindAll(".upl-choice").First(b => b.TextContent.Contains("FY 2025-26")).Click();
-        cut.WaitForElement(".upl-dest", TimeSpan.FromSeconds(10)).Click();
+        UploadTests.Click(cut, "Sharma Traders", ".upl-choice");
+        UploadTests.Click(cut, "FY 2025-26", ".upl-cards.years .upl-choice");
+        UploadTests.Click(cut, "Accounting App", ".upl-dest");
         cut.WaitForAssertion(() => cut.FindComponent<InputFile>(), TimeSpan.FromSeconds(10));
         cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(
             File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "books.xlsx")), "books.xlsx"));
         cut.WaitForAssertion(() => Assert.Contains("Match your sheets and columns", cut.Markup), TimeSpan.FromSeconds(10));
 
-        cut.FindAll(".upl-step")[0].Click();
+        await cut.InvokeAsync(() => cut.FindAll(".upl-step")[0].Click());
         Assert.Contains("starts the data steps again", cut.Find("[role=alertdialog]").TextContent);
-        cut.FindAll("[role=alertdialog] button")[1].Click();
+        await cut.InvokeAsync(() => cut.FindAll("[role=alertdialog] button")[1].Click());
         Assert.Contains("Match your sheets and columns", cut.Markup);
 
-        cut.FindAll(".upl-step")[0].Click();
-        cut.FindAll("[role=alertdialog] button")[0].Click();
-        cut.FindAll(".upl-choice").First(b => b.TextContent.Contains("Verma Retail")).Click();
-        cut.WaitForAssertion(() => Assert.Equal(102, auth.CompanyId), TimeSpan.FromSeconds(10));
+        await cut.InvokeAsync(() => cut.FindAll(".upl-step")[0].Click());
+        await cut.InvokeAsync(() => cut.FindAll("[role=alertdialog] button")[0].Click());
+        // The year is read once the company's handler has finished.
+        await cut.InvokeAsync(() => cut.FindAll(".upl-choice").First(b => b.TextContent.Contains("Verma Retail")).ClickAsync(new()));
+        Assert.Equal(102, auth.CompanyId);
         Assert.Null(session.Fy);
     }
 }

@@ -1,6 +1,7 @@
 using System.Text;
 using Bunit;
 using GalvoTro.Accounting.MigrationHub.Components.Pages;
+using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using UploadFlow;
@@ -31,7 +32,7 @@ public class UploadTests
     }
 
     /// <summary>Finds and clicks at once, on the page's own dispatcher, so a render in between cannot swap the button.</summary>
-    internal static void Click(IRenderedComponent<Insights> page, string text, string selector = "button") =>
+    internal static void Click<TPage>(IRenderedComponent<TPage> page, string text, string selector = "button") where TPage : IComponent =>
         page.WaitForAssertion(() => page.InvokeAsync(() => page.FindAll(selector).First(b => b.TextContent.Contains(text) && !b.HasAttribute("disabled")).Click()).GetAwaiter().GetResult(), Wait);
 
     static AngleSharp.Dom.IElement Select(IRenderedComponent<Insights> page, string option) => page.FindAll("select").First(s => s.InnerHtml.Contains(option));
