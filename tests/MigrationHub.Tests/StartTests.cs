@@ -99,6 +99,8 @@ public class StartTests(AppFixture fixture)
         Assert.Contains("We could not find that page", cut.Markup);
         cut.Find("button").Click();
         Assert.Equal(nav.BaseUri, nav.Uri);
+        // The start page it leads to restores the saved session, which writes it; the test ends once that page has moved on.
+        await AppFixture.UntilAsync(() => nav.Uri != nav.BaseUri);
     }
 
     [Fact]
