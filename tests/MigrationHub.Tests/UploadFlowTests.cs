@@ -1,6 +1,5 @@
 using Bunit;
 using GalvoTro.Accounting.MigrationHub.Services;
-using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.Extensions.DependencyInjection;
 using UploadFlow;
 
@@ -22,10 +21,8 @@ public class UploadFlowTests
         UploadTests.Click(cut, "Sharma Traders", ".upl-choice");
         UploadTests.Click(cut, "FY 2025-26", ".upl-cards.years .upl-choice");
         UploadTests.Click(cut, "Accounting App", ".upl-dest");
-        cut.WaitForAssertion(() => cut.FindComponent<InputFile>(), TimeSpan.FromSeconds(10));
-        cut.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(
-            File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "Data", "books.xlsx")), "books.xlsx"));
-        cut.WaitForAssertion(() => Assert.Contains("Match your sheets and columns", cut.Markup), TimeSpan.FromSeconds(10));
+        UploadTests.Pick(cut, "books.xlsx", UploadTests.Books);
+        UploadTests.Matched(cut);
 
         await cut.InvokeAsync(() => cut.FindAll(".upl-step")[0].Click());
         Assert.Contains("starts the data steps again", cut.Find("[role=alertdialog]").TextContent);

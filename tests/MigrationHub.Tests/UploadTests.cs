@@ -25,7 +25,7 @@ public class UploadTests
         return page;
     }
 
-    internal static void Pick(IRenderedComponent<Insights> page, string name, byte[] content)
+    internal static void Pick<TPage>(IRenderedComponent<TPage> page, string name, byte[] content) where TPage : class, IComponent
     {
         page.WaitForAssertion(() => page.FindComponent<InputFile>(), Wait);
         page.FindComponent<InputFile>().UploadFiles(InputFileContent.CreateFromBinary(content, name));
@@ -37,7 +37,7 @@ public class UploadTests
 
     static AngleSharp.Dom.IElement Select(IRenderedComponent<Insights> page, string option) => page.FindAll("select").First(s => s.InnerHtml.Contains(option));
 
-    static void Matched(IRenderedComponent<Insights> page) =>
+    internal static void Matched<TPage>(IRenderedComponent<TPage> page) where TPage : IComponent =>
         page.WaitForAssertion(() => Assert.Contains("Match your sheets and columns", page.Markup), Wait);
 
     static void Applied(IRenderedComponent<Insights> page, string button)
