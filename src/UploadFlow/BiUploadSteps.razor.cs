@@ -992,6 +992,8 @@ public class BiUploadSteps : ComponentBase, IDisposable
         b.AddAttribute(731, "type", "button");
         b.AddAttribute(732, "class", css);
         b.AddAttribute(733, "onclick", Click(() => FilterAsync(status)));
+        // Like the row filter, it waits for the page of rows being loaded.
+        b.AddAttribute(738, "disabled", loading is not null);
         b.OpenElement(734, "strong");
         b.AddContent(735, value.ToString("N0"));
         b.CloseElement();
@@ -1152,9 +1154,14 @@ public class BiUploadSteps : ComponentBase, IDisposable
     async Task StartAsync()
     {
         if (file is null || sheet is null || busy) return;
+        // Busy while the fields load, so a second click cannot start a second upload; an earlier
+        // failure's message is cleared, so only this load's failure stops the work.
+        busy = true;
+        error = null;
         // Fields must match the format before the review screens draw labels, the checklist and
         // column options. The work stops here if they could not be loaded.
         await LoadFieldsAsync(format);
+        busy = false;
         if (error is not null) return;
 
         var answer = await FollowAsync("Reading and checking your file", op =>

@@ -308,9 +308,9 @@ public class BooksUploadSteps : ComponentBase, IDisposable
         // check runs again.
         checkedResult = null;
         // Keep the sheet being looked at if it still exists; otherwise take the first sheet with a
-        // section, or else the first sheet.
+        // section, or else the first sheet, or none when the plan has no sheets.
         if (prepared.Sheets.All(s => s.Name != current))
-            current = (prepared.Sheets.FirstOrDefault(s => s.Section is not null) ?? prepared.Sheets[0]).Name;
+            current = (prepared.Sheets.FirstOrDefault(s => s.Section is not null) ?? prepared.Sheets.FirstOrDefault())?.Name;
         await ShowAsync("match");
     }
 

@@ -360,10 +360,11 @@ public class ColumnMatcher : ComponentBase
     async Task PickAsync(int index, string field)
     {
         // Only a non-empty field is exclusive. Any number of columns may be left out with "", so
-        // "" never frees other columns.
+        // "" never frees other columns. A freed column with no own Field is back to its own value,
+        // so like the pick below it keeps no entry.
         if (field.Length > 0)
             foreach (var other in Columns.Where(c => c.Index != index && Current(c) == field))
-                Pending[other.Index] = "";
+                if ((other.Field ?? "") == "") Pending.Remove(other.Index); else Pending[other.Index] = "";
 
         Pending[index] = field;
         // Drop the entry when the pick equals the column's own Field, so Pending holds only real

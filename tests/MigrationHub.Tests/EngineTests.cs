@@ -64,4 +64,22 @@ public class EngineTests
         var rows = package["sections"]!["accounts"]!.AsArray();
         Assert.Equal(("700", "700"), ((string?)rows[0]!["OpeningDebit"], (string?)rows[1]!["OpeningCredit"]));
     }
+
+    [Fact]
+    public void The_check_takes_items_without_a_code_and_a_party_s_opening_bills_named_by_its_code_or_its_name()
+    {
+        static TableMapping Mapped(string name, string section, string[] headers, params string[][] rows) =>
+            MappingEngine.Analyse(new RawTable { Name = name, Origin = name + ".csv", KnownSection = section, Headers = headers, Rows = [.. rows] });
+        var build = PackageBuilder.Build([
+            Mapped("Items", "items", ["Code", "Name", "Qty", "Rate"], ["", "Pen", "", ""], ["", "Ink", "", ""], ["", "Pad", "2", "10"], ["", "Clip", "3", "5"]),
+            Mapped("Parties", "parties", ["Type", "Code", "Name", "OpeningDebit"], ["Customer", "MEHTA", "Mehta Store", "300"]),
+            Mapped("Bills", "bills", ["Type", "PartyCode", "BillNo", "BillDate", "Pending"],
+                ["Sales", "MEHTA", "B-1", "01-03-2024", "100"], ["Sales", "Mehta Store", "B-2", "02-03-2024", "200"]),
+        ], new Overrides());
+
+        var report = Validator.Validate(build, Year);
+
+        Assert.DoesNotContain(report.Issues, i => i.Severity == Severity.Error && i.Section is "Items" or "Bills");
+        Assert.Equal((2, 300m), (report.Posting.OpeningBills, report.Posting.OpeningBillsTotal));
+    }
 }

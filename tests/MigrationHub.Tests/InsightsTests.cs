@@ -1,8 +1,10 @@
 using System.Text;
 using Bunit;
 using GalvoTro.Accounting.MigrationHub.Components.Pages;
+using GalvoTro.Accounting.MigrationHub.Engine;
 using GalvoTro.Accounting.MigrationHub.Services;
 using Microsoft.Extensions.DependencyInjection;
+using UploadFlow;
 
 namespace MigrationHub.Tests;
 
@@ -87,14 +89,23 @@ public class InsightsTests
     public async Task Vouchers_the_app_already_read_are_offered_and_checked_without_a_file()
     {
         await using var ctx = await AppFixture.PagesAsync("ravi", "ravi@123", 201);
-        await MigrationTests.SessionAsync(ctx.Services.GetRequiredService<MigrationApi>(), receiptCredit: "1000", session: ctx.Services.GetRequiredService<MigrationSession>());
+        var session = await MigrationTests.SessionAsync(ctx.Services.GetRequiredService<MigrationApi>(), receiptCredit: "1000", session: ctx.Services.GetRequiredService<MigrationSession>());
+        // The books' 10-May-2025 goes out as yyyy-MM-dd; a sheet of its own is named after its workbook.
+        var offered = ctx.Services.GetRequiredService<IUploadHost>().SourceFiles.Single(f => f.Title.StartsWith("Vouchers"));
+        Assert.Contains("Receipt,R-1,2025-05-10,Cash", Encoding.UTF8.GetString(offered.Content), StringComparison.OrdinalIgnoreCase);
+        Assert.Equal("books_Ledgers.csv", InsightsExport.FromTable(session.Mappings[0].Table).Name);
+        var history = ctx.Services.GetRequiredService<InsightsApi>();
+        var before = (await history.HistoryAsync()).Value!.Count;
         var page = UploadTests.Open(ctx, "Kumar Stores", "Only Business Insights");
 
         UploadTests.Click(page, "Vouchers from books.xlsx", ".upl-choice");
-        UploadTests.Click(page, "Read and check 2 rows");
+        // A double click starts one upload.
+        page.WaitForAssertion(() => Assert.Contains("Read and check 2 rows", page.Markup), UploadTests.Wait);
+        await page.InvokeAsync(() => { var start = page.FindAll("button").First(b => b.TextContent.Contains("Read and check 2 rows")); start.Click(); start.Click(); });
         UploadTests.Click(page, "Columns are right");
 
         page.WaitForAssertion(() => Assert.Contains("Check your data", page.Markup), UploadTests.Wait);
         Assert.Equal("2", Count(page, "Ready"));
+        Assert.Equal(before + 1, (await history.HistoryAsync()).Value!.Count);
     }
 }

@@ -61,9 +61,22 @@ public class MigrationTests
         Assert.NotEqual(first, signedIn.AccessToken);
         Assert.Contains(choices, c => c.StartYear == 2025 && c.Exists);
 
+        // A start without the server keeps the saved session for the next one.
+        var offline = new AuthService(new SessionStore(), new HttpClient(new SocketsHttpHandler { ConnectCallback = (_, _) => throw new HttpRequestException("offline") }));
+        Assert.False(await offline.RestoreAsync());
         var restored = new AuthService(new SessionStore(), new HttpClient());
         Assert.True(await restored.RestoreAsync());
         Assert.Equal(("Asha Verma", "Sharma Traders"), (restored.DisplayName, restored.CompanyName));
+
+        // A token the server turns away before it expires is refreshed, and the call goes through.
+        var saved = (await new SessionStore().LoadAsync())!;
+        (saved.AccessToken, saved.ExpiresAtUtc) = ("revoked", DateTime.UtcNow.AddHours(1));
+        await new SessionStore().SaveAsync(saved);
+        var revoked = new AuthService(new SessionStore(), new HttpClient());
+        Assert.True(await revoked.RestoreAsync());
+        var (listed, _, companies) = await revoked.GetCompaniesAsync();
+        Assert.True(listed && revoked.IsSignedIn);
+        Assert.Contains(companies, c => c.Name == "Sharma Traders");
     }
 
     [Fact]

@@ -106,6 +106,8 @@ public static class InsightsExport
                 current = $"{type}|{voucherNo}";
                 narration = note;
                 date = vDate;
+                // The file's date is written yyyy-MM-dd; one that does not read as a date goes as it is.
+                vDate = IsoDate(vDate);
                 // The grouping key includes the date, so one voucher number used on two dates
                 // becomes two groups.
                 lines.Add(($"{type}|{voucherNo}|{vDate}", [type, voucherNo, vDate, ledger,
@@ -187,9 +189,9 @@ public static class InsightsExport
                     due = "";
                 }
                 if (Value(mapping, row, "BillDate") is { Length: > 0 } rowDate)
-                    date = rowDate;
+                    date = IsoDate(rowDate);
                 if (Value(mapping, row, "DueDate") is { Length: > 0 } rowDue)
-                    due = rowDue;
+                    due = IsoDate(rowDue);
                 // This check comes after the date capture because an item-less header row can
                 // still supply the date for the charge lines below it.
                 var itemKey = Value(mapping, row, "ItemCode");
@@ -245,10 +247,11 @@ public static class InsightsExport
         return files;
     }
 
-    /// <summary>One detected table, exactly as it came in, in a file of its own.</summary>
+    /// <summary>One detected table, exactly as it came in, in a file of its own, named after its file (the part of
+    /// a sheet's origin before " / ") and the table.</summary>
     public static InsightsFile FromTable(RawTable table)
         => new(
-            $"{Path.GetFileNameWithoutExtension(table.Origin)}_{table.Name}.csv",
+            $"{Path.GetFileNameWithoutExtension(table.Origin.Split(" / ")[0])}_{table.Name}.csv",
             Csv(table.Headers, table.Rows),
             table.Rows.Count);
 
@@ -261,6 +264,9 @@ public static class InsightsExport
         // lies beyond a short row. The result is "" if there is no constant.
         return mapping.Constants.TryGetValue(column, out var constant) ? constant : "";
     }
+
+    /// <summary>A date as yyyy-MM-dd, or the text as it is when it does not read as a date.</summary>
+    static string IsoDate(string value) => Text.TryDate(value, out var d) ? d.ToString("yyyy-MM-dd") : value;
 
     /// <summary>A voucher type to Insights' entry type.</summary>
     static string EntryType(string voucherType)

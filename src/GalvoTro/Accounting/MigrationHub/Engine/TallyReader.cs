@@ -532,7 +532,8 @@ public static partial class TallyReader
                         CollectionRequest(id, type, "*", company,
                             periodFrom.HasValue ? (periodFrom.Value, periodTo!.Value) : null), ct))));
             }
-            catch (Exception ex)
+            // A cancelled read ends here rather than returning part of the books as the whole.
+            catch (Exception ex) when (!ct.IsCancellationRequested)
             {
                 res.Notes.Add(type + ": " + Explain(ex, host, port));
             }

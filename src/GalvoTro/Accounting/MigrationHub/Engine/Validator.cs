@@ -202,7 +202,7 @@ public static class Validator
     static void Items(Ctx c)
     {
         var codes = new Dictionary<string, PackageRow>(StringComparer.OrdinalIgnoreCase);
-        var stockLines = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // code|warehouse
+        var stockLines = new HashSet<string>(StringComparer.OrdinalIgnoreCase);   // code (or name, without one)|warehouse
         var negative = new List<PackageRow>();
 
         foreach (var r in c.B.Of("items"))
@@ -221,15 +221,16 @@ public static class Validator
             var hasStock = r.Get("Qty").Length > 0;
 
             // repeats of the same code are allowed (merged by the builder) for a quantity-only row, and for
-            // further warehouse lines of the same item - but not for two differently-named items
-            if (codes.TryGetValue(code, out var earlier))
+            // further warehouse lines of the same item - but not for two differently-named items. A blank
+            // code is no code, so it is never a duplicate.
+            if (code.Length > 0 && codes.TryGetValue(code, out var earlier))
             { if (!hasStock) c.Err("Items", r, "Code", $"Duplicate item code '{code}' (first at {earlier.Where}).",
                         "Repeat a row only to add stock in another warehouse - otherwise give a new code."); }
             else codes[code] = r;
 
             // The warehouse value is part of the key as it stands, so a blank warehouse is one
-            // slot of its own per item.
-            if (hasStock && !stockLines.Add($"{code}|{r.Get("Warehouse")}"))
+            // slot of its own per item. An item without a code is known by its name.
+            if (hasStock && !stockLines.Add($"{(code.Length > 0 ? code : name)}|{r.Get("Warehouse")}"))
                 c.Err("Items", r, "Warehouse", $"'{name}' already has a stock line for this warehouse in the file.",
                       "Use a different warehouse or merge the quantities.");
 
@@ -421,7 +422,11 @@ public static class Validator
             var beforeFy = a.Date == null || c.Fy == null || a.Date < c.Fy.Start;
             if (pend > 0 && beforeFy)
             {
-                var key = a.Type + "|" + a.Party;
+                // A party named by its code on some bills and by its name or GSTIN on others is one
+                // party, keyed by its code.
+                var named = c.B.Of("parties").FirstOrDefault(p => p.Get("Code").Equals(a.Party, StringComparison.OrdinalIgnoreCase)
+                    || p.Get("Name").Equals(a.Party, StringComparison.OrdinalIgnoreCase) || p.Get("Gstin").Equals(a.Party, StringComparison.OrdinalIgnoreCase));
+                var key = a.Type + "|" + (named?.Get("Code") is { Length: > 0 } code ? code : a.Party);
                 partyDr.TryGetValue(key, out var cur);
                 // The first bill row of the party is kept as the place to report a mismatch.
                 partyDr[key] = (cur.dr + pend, cur.row ?? first, a.Sales);

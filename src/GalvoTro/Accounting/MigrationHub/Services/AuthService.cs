@@ -62,10 +62,11 @@ public sealed class AuthService
         if (_s is null) return false;
         if (TokenValid) { Changed?.Invoke(); return true; }
         var ok = await RefreshAsync();
-        // A failed refresh wipes the stored session, so the next start asks for sign-in.
-        if (!ok) { _s = null; await _store.SaveAsync(null); }
+        // A refresh the server refused wipes the stored session, so the next start asks for sign-in;
+        // one that could not reach the server keeps it for the next start.
+        if (ok != true) { _s = null; if (ok == false) await _store.SaveAsync(null); }
         Changed?.Invoke();
-        return ok;
+        return ok == true;
     }
 
     public async Task<AuthResult> LoginAsync(string username, string password)
@@ -205,10 +206,11 @@ public sealed class AuthService
         HttpMethod method, string url, object? body, CancellationToken ct = default)
     {
         if (!TokenValid) await RefreshAsync();
+        var sent = AccessToken;
         var (resp, text) = await SendAsync(method, url, body, auth: true, ct);
         // Retries only once and only when the refresh succeeded; a second 401 ends the session
         // below.
-        if (resp.StatusCode == HttpStatusCode.Unauthorized && await RefreshAsync())
+        if (resp.StatusCode == HttpStatusCode.Unauthorized && await RefreshAsync(sent) == true)
             (resp, text) = await SendAsync(method, url, body, auth: true, ct);
         if (resp.StatusCode == HttpStatusCode.Unauthorized) await SignOutAsync();
         return (resp, text);
@@ -234,8 +236,9 @@ public sealed class AuthService
         }
 
         if (!TokenValid) await RefreshAsync();
+        var sent = AccessToken;
         var (response, text) = await SendOnce();
-        if (response.StatusCode == HttpStatusCode.Unauthorized && await RefreshAsync())
+        if (response.StatusCode == HttpStatusCode.Unauthorized && await RefreshAsync(sent) == true)
             (response, text) = await SendOnce();
         if (response.StatusCode == HttpStatusCode.Unauthorized) await SignOutAsync();
         return (response, text);
@@ -263,7 +266,11 @@ public sealed class AuthService
         return (response, text);
     }
 
-    private async Task<bool> RefreshAsync()
+    /// <summary>
+    /// False when the server refused the refresh, null when it could not be reached. A token the
+    /// server turned away (<paramref name="rejected"/>) is refreshed even though it has not expired.
+    /// </summary>
+    private async Task<bool?> RefreshAsync(string? rejected = null)
     {
         await _lock.WaitAsync();
         try
@@ -272,7 +279,7 @@ public sealed class AuthService
             if (_s is null || string.IsNullOrWhiteSpace(_s.RefreshToken)) return false;
             // Checked again after taking the lock: callers that queued behind a refresh find a
             // fresh token and return true without a second refresh call.
-            if (TokenValid) return true; // another caller already refreshed
+            if (TokenValid && _s.AccessToken != rejected) return true; // another caller already refreshed
             // Captured before the refresh because the new token carries no company claim; the
             // company is selected again below.
             var wantedCompany = _s.CompanyId;
@@ -321,7 +328,7 @@ public sealed class AuthService
             }
             catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
             {
-                return false;
+                return null;
             }
         }
         finally { _lock.Release(); }
@@ -349,8 +356,9 @@ public sealed class AuthService
         if (string.IsNullOrWhiteSpace(text)) return (false, null, null);
         try
         {
-            // Clone gives a root that is independent of the parsed document.
-            var root = JsonDocument.Parse(text).RootElement.Clone();
+            // Clone gives a root that is independent of the parsed document, which is then released.
+            using var doc = JsonDocument.Parse(text);
+            var root = doc.RootElement.Clone();
             if (root.ValueKind != JsonValueKind.Object) return (false, null, null);
             var success = Prop(root, "success") is { } v && v.ValueKind == JsonValueKind.True;
             var message = Str(root, "message");

@@ -394,7 +394,11 @@ public partial class Import : ComponentBase, IDisposable
         if (!Session.CanImport || _running) return;
         _failure = null;
         _running = true;
-        // A fresh source for each run. Cancel and Dispose act on whichever run is current.
+        // A new run starts from the first stage, not where the last one stopped.
+        _progress = new("Starting", 0, null);
+        // A fresh source for each run, the ended run's released. Cancel and Dispose act on whichever
+        // run is current.
+        _cts?.Dispose();
         _cts = new CancellationTokenSource();
         try
         {

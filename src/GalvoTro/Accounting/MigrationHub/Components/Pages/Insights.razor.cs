@@ -228,9 +228,10 @@ public class Insights : ComponentBase
     private async Task UndoAsync(InsightsBatch batch)
     {
         // _busy disables every Remove button until the call returns, and _confirm drops to 0 so no
-        // row stays armed whatever the outcome.
+        // row stays armed whatever the outcome. An earlier removal's error gives way to this one's.
         _busy = true;
         _confirm = 0L;
+        _error = null;
         InsightsApi.Result<InsightsBatch> r = await Api.UndoAsync(batch.BatchId);
         _busy = false;
         // On failure the list is not reloaded, so the removed row stays on screen beside the

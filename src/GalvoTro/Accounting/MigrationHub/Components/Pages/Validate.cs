@@ -1011,8 +1011,11 @@ namespace GalvoTro.Accounting.MigrationHub.Components.Pages
             // Set before the first await so the re-render shows "Cancel check" and the progress
             // panel instead of the Validate buttons.
             _running = true;
-            // A new source is created for each run; Cancel and Dispose act on whichever run is
-            // current.
+            // A new run starts from the first stage, not where the last one stopped.
+            _progress = new RunProgress("Starting", 0, null);
+            // A new source is created for each run, the ended run's released; Cancel and Dispose
+            // act on whichever run is current.
+            _cts?.Dispose();
             _cts = new CancellationTokenSource();
             try
             {
