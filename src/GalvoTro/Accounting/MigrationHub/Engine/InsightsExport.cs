@@ -91,7 +91,8 @@ public static class InsightsExport
                     continue;
                 var type = EntryType(Value(mapping, row, "Type"));
                 var voucherNo = Value(mapping, row, "VoucherNo");
-                var vDate = Value(mapping, row, "Date");
+                // The file's date is written yyyy-MM-dd; one that does not read as a date goes as it is.
+                var vDate = IsoDate(Value(mapping, row, "Date"));
                 var note = Value(mapping, row, "Narration");
                 // Blank date and narration are inherited only while a non-blank voucher number
                 // repeats the previous type and number. State is updated after the carry, so one
@@ -106,8 +107,6 @@ public static class InsightsExport
                 current = $"{type}|{voucherNo}";
                 narration = note;
                 date = vDate;
-                // The file's date is written yyyy-MM-dd; one that does not read as a date goes as it is.
-                vDate = IsoDate(vDate);
                 // The grouping key includes the date, so one voucher number used on two dates
                 // becomes two groups.
                 lines.Add(($"{type}|{voucherNo}|{vDate}", [type, voucherNo, vDate, ledger,

@@ -386,6 +386,10 @@ public static class Validator
 
         // aggregate checks + opening-balance reconciliation
         var partyDr = new Dictionary<string, (decimal dr, PackageRow? row, bool sales)>(StringComparer.OrdinalIgnoreCase);   // pending total per Type|Party
+        // The party may have been written as its code, name or GSTIN, so all three are matched. The
+        // first matching row is used.
+        PackageRow? PartyRow(string party) => c.B.Of("parties").FirstOrDefault(p => p.Get("Code").Equals(party, StringComparison.OrdinalIgnoreCase)
+            || p.Get("Name").Equals(party, StringComparison.OrdinalIgnoreCase) || p.Get("Gstin").Equals(party, StringComparison.OrdinalIgnoreCase));
         foreach (var a in aggs.Values)
         {
             var first = a.First;
@@ -424,9 +428,7 @@ public static class Validator
             {
                 // A party named by its code on some bills and by its name or GSTIN on others is one
                 // party, keyed by its code.
-                var named = c.B.Of("parties").FirstOrDefault(p => p.Get("Code").Equals(a.Party, StringComparison.OrdinalIgnoreCase)
-                    || p.Get("Name").Equals(a.Party, StringComparison.OrdinalIgnoreCase) || p.Get("Gstin").Equals(a.Party, StringComparison.OrdinalIgnoreCase));
-                var key = a.Type + "|" + (named?.Get("Code") is { Length: > 0 } code ? code : a.Party);
+                var key = a.Type + "|" + (PartyRow(a.Party)?.Get("Code") is { Length: > 0 } code ? code : a.Party);
                 partyDr.TryGetValue(key, out var cur);
                 // The first bill row of the party is kept as the place to report a mismatch.
                 partyDr[key] = (cur.dr + pend, cur.row ?? first, a.Sales);
@@ -439,10 +441,7 @@ public static class Validator
             // The type never contains '|', so everything after the first '|' is the party, even if
             // the party itself contains '|'.
             var party = key[(key.IndexOf('|') + 1)..];
-            // The party may have been written as its code, name or GSTIN, so all three are
-            // matched. The first matching row is used.
-            var prow = c.B.Of("parties").FirstOrDefault(p => p.Get("Code").Equals(party, StringComparison.OrdinalIgnoreCase)
-                || p.Get("Name").Equals(party, StringComparison.OrdinalIgnoreCase) || p.Get("Gstin").Equals(party, StringComparison.OrdinalIgnoreCase));
+            var prow = PartyRow(party);
             // Parties known only in the target company have no row here, so their bills are not
             // reconciled.
             if (prow == null) continue;    // unknown party is itself an error already
