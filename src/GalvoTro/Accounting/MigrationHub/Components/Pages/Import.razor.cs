@@ -55,7 +55,7 @@ public partial class Import : ComponentBase, IDisposable
                 __builder.AddMarkupContent(14, "\n                ");
                 __builder.OpenElement(15, "button");
                 __builder.AddAttribute(16, "class", "btn btn-line");
-                __builder.AddAttribute(17, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(SaveReportAsync)));
+                __builder.AddAttribute(17, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, SaveReportAsync));
                 __builder.AddContent(18, "Save report");
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -77,7 +77,7 @@ public partial class Import : ComponentBase, IDisposable
                 __builder.AddMarkupContent(28, "\n                ");
                 __builder.OpenElement(29, "button");
                 __builder.AddAttribute(30, "class", "btn btn-primary");
-                __builder.AddAttribute(31, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Action(this.BackToValidate)));
+                __builder.AddAttribute(31, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, BackToValidate));
                 __builder.AddContent(32, "Back to validation");
                 __builder.CloseElement();
                 __builder.CloseElement();
@@ -184,7 +184,7 @@ public partial class Import : ComponentBase, IDisposable
             __builder.AddAttribute(93, "style", "margin-top:18px");
             __builder.OpenElement(94, "button");
             __builder.AddAttribute(95, "class", "btn btn-line");
-            __builder.AddAttribute(96, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Action(this.StartNew)));
+            __builder.AddAttribute(96, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, StartNew));
             __builder.AddContent(97, "Migrate another company or year");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -203,7 +203,7 @@ public partial class Import : ComponentBase, IDisposable
             __builder.AddMarkupContent(105, "<p class=\"muted\">The import unlocks only when there are 0 errors and Norbeza's dry run passed on your current data.</p>\n            ");
             __builder.OpenElement(106, "button");
             __builder.AddAttribute(107, "class", "btn btn-primary");
-            __builder.AddAttribute(108, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (System.Action)(() => Nav.NavigateTo("/validate"))));
+            __builder.AddAttribute(108, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Nav.NavigateTo("/validate")));
             __builder.AddContent(109, "Go to validation");
             __builder.CloseElement();
             __builder.CloseElement();
@@ -308,7 +308,7 @@ public partial class Import : ComponentBase, IDisposable
                 __builder.AddAttribute(176, "style", "margin-top:14px");
                 __builder.OpenElement(177, "button");
                 __builder.AddAttribute(178, "class", "btn btn-line");
-                __builder.AddAttribute(179, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Action(this.Cancel)));
+                __builder.AddAttribute(179, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, Cancel));
                 __builder.AddContent(180, "Cancel import");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(181, "<span class=\"mini\">Cancelling makes Norbeza roll everything back.</span>");
@@ -323,7 +323,7 @@ public partial class Import : ComponentBase, IDisposable
                 __builder.OpenElement(185, "input");
                 __builder.AddAttribute(186, "type", "checkbox");
                 __builder.AddAttribute(187, "checked", Microsoft.AspNetCore.Components.BindConverter.FormatValue(_confirm));
-                __builder.AddAttribute(188, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, (System.Action<bool>)(__value => _confirm = __value), _confirm, null));
+                __builder.AddAttribute(188, "onchange", Microsoft.AspNetCore.Components.EventCallback.Factory.CreateBinder(this, value => _confirm = value, _confirm, null));
                 __builder.SetUpdatesAttributeName("checked");
                 __builder.CloseElement();
                 __builder.AddContent(189, " ");
@@ -354,14 +354,14 @@ public partial class Import : ComponentBase, IDisposable
                 __builder.AddAttribute(205, "class", "btn btn-ok btn-lg");
                 // The import button stays disabled until the confirmation checkbox is ticked.
                 __builder.AddAttribute(206, "disabled", !_confirm);
-                __builder.AddAttribute(207, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, new System.Func<System.Threading.Tasks.Task>(ImportAsync)));
+                __builder.AddAttribute(207, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, ImportAsync));
                 __builder.AddContent(208, (MarkupString)Icons.Rocket);
                 __builder.AddContent(209, " Import now");
                 __builder.CloseElement();
                 __builder.AddMarkupContent(210, "\n                        ");
                 __builder.OpenElement(211, "button");
                 __builder.AddAttribute(212, "class", "btn btn-line");
-                __builder.AddAttribute(213, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>((object)this, (System.Action)(() => Nav.NavigateTo("/validate"))));
+                __builder.AddAttribute(213, "onclick", Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => Nav.NavigateTo("/validate")));
                 __builder.AddContent(214, "Back");
                 __builder.CloseElement();
                 __builder.CloseElement();

@@ -96,11 +96,8 @@ public class Insights : ComponentBase
                 {
                     __builder.OpenElement(35, "tr");
                     __builder.OpenElement(36, "td");
-                    RenderTreeBuilder __o = __builder;
-                    int __seq = 37;
-                    DateTime createdOn = batch.CreatedOn;
                     // CreatedOn goes through ToLocalTime, which treats an unspecified kind as UTC.
-                    __o.AddContent(__seq, createdOn.ToLocalTime().ToString("dd MMM yy, h:mm tt"));
+                    __builder.AddContent(37, batch.CreatedOn.ToLocalTime().ToString("dd MMM yy, h:mm tt"));
                     __builder.CloseElement();
                     __builder.AddMarkupContent(38, "\r\n                                ");
                     __builder.OpenElement(39, "td");
@@ -116,19 +113,13 @@ public class Insights : ComponentBase
                     __builder.CloseElement();
                     __builder.AddMarkupContent(47, "\r\n                                ");
                     __builder.OpenElement(48, "td");
-                    RenderTreeBuilder __o2 = __builder;
-                    int __seq2 = 49;
-                    int rowsLoaded = batch.RowsLoaded;
                     // N0 groups thousands with no decimals, so 12345 shows as 12,345 under an
                     // English culture.
-                    __o2.AddContent(__seq2, rowsLoaded.ToString("N0"));
+                    __builder.AddContent(49, batch.RowsLoaded.ToString("N0"));
                     __builder.CloseElement();
                     __builder.AddMarkupContent(50, "\r\n                                ");
                     __builder.OpenElement(51, "td");
-                    RenderTreeBuilder __o3 = __builder;
-                    int __seq3 = 52;
-                    rowsLoaded = batch.RowsRejected;
-                    __o3.AddContent(__seq3, rowsLoaded.ToString("N0"));
+                    __builder.AddContent(52, batch.RowsRejected.ToString("N0"));
                     __builder.CloseElement();
                     __builder.AddMarkupContent(53, "\r\n                                ");
                     __builder.OpenElement(54, "td");
