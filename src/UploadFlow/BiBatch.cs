@@ -1,7 +1,7 @@
 namespace UploadFlow;
 
 /// <summary>
-/// Lote de importación Bi mostrado en la lista. No expone hashes ni rutas de servidor.
+/// A Bi import batch as the list shows it. It carries no hashes or server paths.
 /// </summary>
 public sealed record BiBatch(
     long BatchId,

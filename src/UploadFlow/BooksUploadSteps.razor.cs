@@ -112,7 +112,7 @@ public class BooksUploadSteps : ComponentBase, IDisposable
             builder.AddAttribute(7, "class", "upl-x");
             builder.AddAttribute(8, "aria-label", "Dismiss");
             // Only clears the message; a running job is not touched.
-            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Cancel));
+            builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, Dismiss));
             builder.AddMarkupContent(10, "✕");
             builder.CloseElement();
             builder.CloseElement();
@@ -242,7 +242,7 @@ public class BooksUploadSteps : ComponentBase, IDisposable
     }
 
 
-    private void Cancel()
+    private void Dismiss()
     {
         error = null;
     }

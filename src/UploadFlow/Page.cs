@@ -1,7 +1,7 @@
 namespace UploadFlow;
 
 /// <summary>
-/// Página de resultados.
+/// One page of results.
 /// </summary>
 public sealed record Page<T>(
     List<T> Data,

@@ -54,7 +54,7 @@ public sealed class UploadClient
 
     /// <summary>The books' financial years, the last ten.</summary>
     public Task<Answer<List<YearChoice>?>> YearsAsync() =>
-        GetAsync<List<YearChoice>?>("api/company-setup/financial-years?years=10");
+        GetAsync<List<YearChoice>?>($"{Books}/financial-years?years=10");
 
     /// <summary>
     /// Create the financial year starting at the given year. Returns the server's
@@ -64,7 +64,7 @@ public sealed class UploadClient
     {
         // This goes through SendAsync rather than PostAsync because only acceptance matters. Read
         // would report a reply with no data as an error.
-        var reply = await _host.SendAsync("POST", "api/company-setup/financial-years/ensure", new { startYear });
+        var reply = await _host.SendAsync("POST", $"{Books}/financial-years/ensure", new { startYear });
         return reply.Ok ? null : reply.Message ?? "The financial year could not be created.";
     }
 

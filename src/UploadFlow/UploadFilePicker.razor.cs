@@ -62,13 +62,11 @@ public class UploadFilePicker : ComponentBase
             __builder.AddAttribute(22, "class", "upl-cards");
             foreach (var f in Host.SourceFiles)
             {
-            // Each button's handler captures its own file rather than a shared loop variable.
-            var source = f;
                 __builder.OpenElement(23, "button");
                 __builder.AddAttribute(24, "type", "button");
                 __builder.AddAttribute(25, "class", "upl-choice");
                 __builder.AddAttribute(26, "disabled", Disabled);
-                __builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnPicked.InvokeAsync(source)));
+                __builder.AddAttribute(27, "onclick", EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Web.MouseEventArgs>(this, () => OnPicked.InvokeAsync(f)));
                 __builder.OpenElement(28, "strong");
                 __builder.AddContent(29, f.Title);
                 __builder.CloseElement();
