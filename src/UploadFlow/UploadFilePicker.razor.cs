@@ -36,7 +36,7 @@ public class UploadFilePicker : ComponentBase
         __builder.OpenComponent<InputFile>(6);
         __builder.AddComponentParameter(7, "accept", ".csv,.xlsx");
         __builder.AddComponentParameter(8, "disabled", Disabled);
-        __builder.AddComponentParameter(9, "OnChange", Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck(Microsoft.AspNetCore.Components.EventCallback.Factory.Create<Microsoft.AspNetCore.Components.Forms.InputFileChangeEventArgs>(this, ReadAsync)));
+        __builder.AddComponentParameter(9, "OnChange", EventCallback.Factory.Create<InputFileChangeEventArgs>(this, ReadAsync));
         __builder.AddComponentParameter(10, "aria-label", "Choose a CSV or Excel file");
         // A new key value makes Blazor discard this InputFile and build a fresh one, with no file
         // selected.
