@@ -14,7 +14,7 @@ public static class MauiProgram
     public static MauiApp CreateMauiApp()
     {
         // Load the app's own configuration before any service is built.
-        GalvoTro.Accounting.MigrationHub.Services.AppConfig.Load();
+        AppConfig.Load();
 
         // Configuration is loaded before this point so that services built below can use it.
         var builder = MauiApp.CreateBuilder();

@@ -10,14 +10,14 @@ public sealed class TableMapping
     /// <summary>Stable name of the target section, e.g. <c>"Bill"</c>. A mapping with no section contributes nothing to the package.</summary>
     public string? Section { get; set; }
 
-    /// <summary>Target ordinal → source column header.</summary>
+    /// <summary>Source column index → target column name.</summary>
     public Dictionary<int, string> Columns { get; set; } = new();
 
     /// <summary>Target column name → forced value with no source column.</summary>
     public Dictionary<string, string> Constants { get; set; } = new();
 
-    /// <summary>Per-target-column certainty, 0–1.</summary>
-    public Dictionary<int, double> Confidence { get; set; } = new();   // target ordinal → 0..1
+    /// <summary>Per-source-column certainty, 0–1, keyed like Columns.</summary>
+    public Dictionary<int, double> Confidence { get; set; } = new();
 
     /// <summary>
     /// Certainty of the chosen section, on the same 0–1 scale as Confidence.

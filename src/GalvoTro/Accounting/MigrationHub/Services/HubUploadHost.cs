@@ -150,9 +150,9 @@ public sealed class HubUploadHost(AuthService auth, MigrationApi api, MigrationS
             if (!session.HasSource) return _files;
 
             Add("Bills", "A", InsightsExport.BusinessData(
-                session.Mappings, session.Read?.FromDate, 150000));
+                session.Mappings, session.Read?.FromDate, InsightsExport.MaxRows));
             Add("Vouchers", "B", InsightsExport.AccountData(
-                session.Mappings, 150000));
+                session.Mappings, InsightsExport.MaxRows));
             return _files;
         }
     }

@@ -81,7 +81,7 @@ public sealed class MigrationApi
     public async Task<(bool Ok, string? Message, List<FyChoice> Choices, bool CanCreate)>
         GetFinancialYearChoicesAsync(CancellationToken ct = default)
     {
-        var r = await CallAsync(HttpMethod.Get, "api/company-setup/financial-years?years=10", null, ct);
+        var r = await CallAsync(HttpMethod.Get, Base + "financial-years?years=10", null, ct);
         if (r.Ok)
         {
             // Entries with unparsable dates are dropped, and the rest are ordered newest first.
@@ -110,7 +110,7 @@ public sealed class MigrationApi
     /// </summary>
     public async Task<(bool Ok, string? Message, FyInfo? Fy)> EnsureFinancialYearAsync(int startYear, CancellationToken ct = default)
     {
-        var r = await CallAsync(HttpMethod.Post, "api/company-setup/financial-years/ensure", new { startYear }, ct);
+        var r = await CallAsync(HttpMethod.Post, Base + "financial-years/ensure", new { startYear }, ct);
         if (!r.Ok || r.Data is not { } payload)
             return (false, r.Message ?? "The financial year could not be created.", null);
 
@@ -165,7 +165,7 @@ public sealed class MigrationApi
         // Loaded is set only when both the ledger and group lists could be read.
         masters.Loaded = okLedgers && okGroups;
 
-        var schema = await CallAsync(HttpMethod.Get, "api/company-setup/packages/schema", null, ct);
+        var schema = await CallAsync(HttpMethod.Get, Base + "packages/schema", null, ct);
         // ServerSections is left untouched when the schema call fails. Blank keys are dropped, and
         // lookups ignore case.
         if (schema.Ok && schema.Data is { } sd && AuthService.Prop(sd, "sections") is { ValueKind: JsonValueKind.Array } secs)
