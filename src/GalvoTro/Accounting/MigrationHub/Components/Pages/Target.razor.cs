@@ -28,7 +28,7 @@ public partial class Target
     /// source's start date falls in: April onwards belongs to that year,
     /// January to March to the previous one. Used only as the default
     /// pick — never forced.</summary>
-    private int? _suggested
+    private int? SuggestedYear
     {
         get
         {
@@ -125,7 +125,7 @@ public partial class Target
         // Select the suggested year by default, but never override an
         // existing pick.
         if (Session.Fy is null || Session.FinancialYears.All(y => y.Id != Session.Fy.Id))
-            Session.Fy = _suggested is { } s
+            Session.Fy = SuggestedYear is { } s
                 ? Session.FinancialYears.FirstOrDefault(y => y.Start.Year == s)
                 : null;
         Session.SetTarget(masters);
